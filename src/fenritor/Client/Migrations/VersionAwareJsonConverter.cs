@@ -1,0 +1,185 @@
+using fenritor.Client.Attributes;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace fenritor.Client.Migrations;
+
+/// <summary>
+/// JSON converter that handles schema versioning and migration for document collections
+/// </summary>
+public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
+{
+    private readonly SchemaMigrationService _migrationService;
+    private readonly bool _throwOnMigrationError;
+
+    public const string VersionFieldName = "_schemaVersion";
+    public const string TypeDiscriminatorFieldName = "_type";
+
+    public VersionAwareJsonConverter(SchemaMigrationService? migrationService = null, bool throwOnMigrationError = false)
+    {
+        _migrationService = migrationService ?? new SchemaMigrationService();
+        _throwOnMigrationError = throwOnMigrationError;
+    }
+
+    public override T? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        try
+        {
+            // Buffers the entire value so its raw text can be parsed more than once.
+            using var document = JsonDocument.ParseValue(ref reader);
+            var root = document.RootElement;
+
+            // Check if this is a versioned document
+            if (root.TryGetProperty(VersionFieldName, out var versionProperty) && 
+                versionProperty.ValueKind == JsonValueKind.Number)
+            {
+                var rawData = root.GetRawText();
+                // Throws if the number does not fit in an int, and the catch below then handles it
+                // as a JsonException.
+                var documentVersion = versionProperty.GetInt32();
+                var currentVersion = _migrationService.GetCurrentSchemaVersion(typeToConvert);
+
+                // If versions match, deserialize normally
+                if (documentVersion == currentVersion)
+                {
+                    // Uses the same options, so this converter is resolved again for T; the
+                    // factory still yields a converter for T, because removing this instance does
+                    // not remove the factory.
+                    return JsonSerializer.Deserialize<T>(rawData, options);
+                }
+
+                // Version mismatch - need to migrate
+                // Temporarily remove this converter to avoid recursion
+                var tempOptions = new JsonSerializerOptions(options);
+                // Removes only this instance; if the converter came from
+                // VersionAwareJsonConverterFactory, the factory can still supply a new converter
+                // for the type.
+                tempOptions.Converters.Remove(this);
+
+                // Deserialize with original structure (without version-aware converter)
+                var originalData = JsonSerializer.Deserialize(rawData, typeToConvert, tempOptions);
+
+                // Deserializes with the old shape into the current type, so fields that were
+                // renamed or removed are lost before any migration runs.
+                if (originalData != null)
+                {
+                    try
+                    {
+                        // Apply migrations
+                        var migratedData = Task.Run(() => 
+                            _migrationService.MigrateDataAsync(originalData, typeToConvert, documentVersion, currentVersion))
+                            .GetAwaiter().GetResult();
+
+                        // The async migration runs on the thread pool and is waited on
+                        // synchronously, because Read cannot be async.
+                        if (migratedData is T result)
+                            return result;
+
+                        // A result of a different type is converted by writing it to JSON and
+                        // reading it back as T with the original options.
+                        if (migratedData != null)
+                        {
+                            // Round-trip the migrated data into the target type
+                            var migratedBytes = JsonSerializer.SerializeToUtf8Bytes<object>(migratedData, options);
+                            var migratedReader = new Utf8JsonReader(migratedBytes);
+                            return JsonSerializer.Deserialize<T>(ref migratedReader, options);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // By default a failed migration is swallowed and the document is read
+                        // as-is below.
+                        if (_throwOnMigrationError)
+                            throw;
+                    }
+                }
+            }
+
+            // No version info or migration not applied - deserialize as-is
+            return JsonSerializer.Deserialize<T>(root.GetRawText(), options);
+        }
+        catch (JsonException)
+        {
+            // Attempt migration on parse failure if we have version info
+            try
+            {
+                // The reader was already consumed by the first ParseValue, so this second parse
+                // has nothing left to read.
+                using var document = JsonDocument.ParseValue(ref reader);
+                var root = document.RootElement;
+                
+                if (root.TryGetProperty(VersionFieldName, out var versionProperty) && 
+                    versionProperty.ValueKind == JsonValueKind.Number)
+                {
+                    var documentVersion = versionProperty.GetInt32();
+                    var currentVersion = _migrationService.GetCurrentSchemaVersion(typeToConvert);
+                    
+                    if (documentVersion != currentVersion)
+                    {
+                        // Temporarily remove this converter
+                        var tempOptions = new JsonSerializerOptions(options);
+                        tempOptions.Converters.Remove(this);
+                        
+                        var originalData = JsonSerializer.Deserialize(root.GetRawText(), typeToConvert, tempOptions);
+                        if (originalData != null)
+                        {
+                            var migratedData = Task.Run(() => 
+                                _migrationService.MigrateDataAsync(originalData, typeToConvert, documentVersion, currentVersion))
+                                .GetAwaiter().GetResult();
+                            
+                            if (migratedData is T result)
+                                return result;
+                        }
+                    }
+                }
+            }
+            catch { /* Fall through to throw original exception */ }
+            
+            // Rethrows the original JsonException whenever the retry does not return a T.
+            throw;
+        }
+    }
+
+    public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options)
+    {
+        // Write adds no _schemaVersion field, so documents written here carry no version unless
+        // the model has its own.
+        if (value == null)
+            return;
+
+        // Serialize the object normally
+        JsonSerializer.Serialize(writer, value, value.GetType(), options);
+    }
+}
+
+/// <summary>
+/// JSON converter factory that creates version-aware converters for all types with SchemaVersionAttribute
+/// </summary>
+public class VersionAwareJsonConverterFactory : JsonConverterFactory
+{
+    private readonly SchemaMigrationService? _migrationService;
+
+    public VersionAwareJsonConverterFactory() : this(null) { }
+
+    public VersionAwareJsonConverterFactory(SchemaMigrationService? migrationService)
+    {
+        _migrationService = migrationService;
+    }
+
+    public override bool CanConvert(Type typeToConvert)
+    {
+        // Only types with SchemaVersionAttribute declared directly on them, not inherited, get a
+        // versioned converter.
+        return typeToConvert.IsClass && 
+               typeToConvert.GetCustomAttributes(typeof(SchemaVersionAttribute), false).Length > 0;
+    }
+
+    public override JsonConverter CreateConverter(Type typeToConvert, JsonSerializerOptions options)
+    {
+        // A null service makes each converter create its own SchemaMigrationService, each with its
+        // own cache and discovery scan.
+        return (JsonConverter)Activator.CreateInstance(
+            typeof(VersionAwareJsonConverter<>).MakeGenericType(typeToConvert),
+            _migrationService, false)!;
+    }
+}
