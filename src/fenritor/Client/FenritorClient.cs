@@ -4,21 +4,25 @@ using System.Net.Http.Json;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using fenritor.Models;
-using Fenritor.Client.Attributes;
-using Fenritor.Client.Exceptions;
-using Fenritor.Client.Utilities;
+using fenritor.Client.Attributes;
+using fenritor.Client.Exceptions;
+using fenritor.Client.Utilities;
 
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// HTTP client for communicating with the Fenritor API.
 /// </summary>
-public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
+public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenritorQueryExecutor
 {
     private readonly HttpClient _httpClient;
     private readonly FenritorClientOptions _options;
     private readonly JsonSerializerOptions _jsonSerializerOptions;
+    private readonly HttpClient _transferHttpClient;
+    private readonly bool _ownsTransferHttpClient;
+    private readonly DownloadUrlCache _downloadUrls;
 
     /// <summary>
     /// Gets the HTTP client used to communicate with the API.
@@ -36,13 +40,20 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
     /// <param name="httpClient">The HttpClient to use for requests.</param>
     /// <param name="options">Optional configuration options.</param>
     /// <param name="name">The name of this client instance.</param>
-    public FenritorClient(HttpClient httpClient, FenritorClientOptions options, string? name)
+    /// <param name="transferHttpClient">The HttpClient for signed storage URLs; the API client when none is given.</param>
+    /// <param name="ownsTransferHttpClient">Whether disposing this client disposes the transfer client.</param>
+    /// <param name="downloadUrls">The download transfer orders shared by clients of this name.</param>
+    public FenritorClient(HttpClient httpClient, FenritorClientOptions options, string? name,
+        HttpClient? transferHttpClient = null, bool ownsTransferHttpClient = false, DownloadUrlCache? downloadUrls = null)
     {
         _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
         _options = options ?? throw new ArgumentNullException(nameof(options));
         // The serializer options are built once here and reused for every request and response.
         _jsonSerializerOptions = options.GetJsonSerializerOptions();
         Name = name;
+        _transferHttpClient = transferHttpClient ?? httpClient;
+        _ownsTransferHttpClient = ownsTransferHttpClient && transferHttpClient != null;
+        _downloadUrls = downloadUrls ?? new DownloadUrlCache(TimeProvider.System);
     }
 
     /// <inheritdoc/>
@@ -102,7 +113,14 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
     }
 
     /// <inheritdoc/>
-    public async Task<TModel> CreateAsync<TModel>(TModel entity, CancellationToken cancellationToken) where TModel : class
+    public Task<TModel> CreateAsync<TModel>(TModel entity, CancellationToken cancellationToken) where TModel : class
+        => CreateAsync(entity, withId: false, cancellationToken);
+
+    /// <inheritdoc/>
+    public Task<TModel> CreateWithIdAsync<TModel>(TModel entity, CancellationToken cancellationToken = default) where TModel : class
+        => CreateAsync(entity, withId: true, cancellationToken);
+
+    private async Task<TModel> CreateAsync<TModel>(TModel entity, bool withId, CancellationToken cancellationToken) where TModel : class
     {
         if (entity == null)
             throw new ArgumentNullException(nameof(entity));
@@ -111,7 +129,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
 
         var response = await _httpClient.PostAsJsonAsync(
             $"/api/{_options.ApiVersion}/collections/{collectionName}",
-            entity,
+            withId ? WithId(entity) : (object)entity,
             _jsonSerializerOptions,
             cancellationToken);
 
@@ -273,7 +291,18 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
     }
 
     /// <inheritdoc/>
-    public async Task<List<TModel>> BulkCreateAsync<TModel>(List<TModel> entities, CancellationToken cancellationToken) where TModel : class
+    public Task<List<TModel>> BulkCreateAsync<TModel>(List<TModel> entities, CancellationToken cancellationToken) where TModel : class
+        => BulkCreateAsync(entities, withIds: false, cancellationToken);
+
+    /// <inheritdoc/>
+    public Task<List<TModel>> BulkCreateAsync<TModel>(IReadOnlyCollection<TModel> entities, CancellationToken cancellationToken = default) where TModel : class
+        => BulkCreateAsync(entities?.ToList()!, withIds: false, cancellationToken);
+
+    /// <inheritdoc/>
+    public Task<List<TModel>> BulkCreateWithIdsAsync<TModel>(IReadOnlyCollection<TModel> entities, CancellationToken cancellationToken = default) where TModel : class
+        => BulkCreateAsync(entities?.ToList()!, withIds: true, cancellationToken);
+
+    private async Task<List<TModel>> BulkCreateAsync<TModel>(List<TModel> entities, bool withIds, CancellationToken cancellationToken) where TModel : class
     {
         if (entities == null || entities.Count == 0)
         {
@@ -284,7 +313,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
 
         var response = await _httpClient.PostAsJsonAsync(
             $"/api/{_options.ApiVersion}/collections/{collectionName}/bulk",
-            entities,
+            withIds ? entities.Select(WithId).ToList() : (object)entities,
             _jsonSerializerOptions,
             cancellationToken);
 
@@ -323,6 +352,10 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
     {
         return await BulkUpdateAsync(entities, CancellationToken.None);
     }
+
+    /// <inheritdoc/>
+    public Task<List<TModel>> BulkUpdateAsync<TModel>(IReadOnlyCollection<TModel> entities, CancellationToken cancellationToken = default) where TModel : class
+        => BulkUpdateAsync(entities?.ToList()!, cancellationToken);
 
     /// <inheritdoc/>
     public async Task<List<TModel>> BulkUpdateAsync<TModel>(List<TModel> entities, CancellationToken cancellationToken) where TModel : class
@@ -407,6 +440,14 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
         // items.
         return await response.Content.ReadFromJsonAsync<int>(_jsonSerializerOptions, cancellationToken);
     }
+
+    /// <inheritdoc/>
+    public async Task<long> BulkDeleteAsync<TModel>(IReadOnlyCollection<object> ids, CancellationToken cancellationToken = default) where TModel : class
+        => await BulkDeleteAsync<TModel>(ids?.ToList()!, cancellationToken);
+
+    /// <inheritdoc/>
+    public async Task<long> BulkDeleteAsync<TModel>(IReadOnlyCollection<TModel> entities, CancellationToken cancellationToken = default) where TModel : class
+        => await BulkDeleteAsync(entities?.ToList()!, cancellationToken);
 
     /// <inheritdoc/>
     public async Task<int> BulkDeleteAsync<TModel>(List<TModel> entities) where TModel : class
@@ -738,6 +779,126 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
         return null;
     }
 
+    /// <inheritdoc/>
+    public async Task<IReadOnlyList<string>> GetCollectionsAsync(int limit = 100, int offset = 0, string? sort = null, CancellationToken cancellationToken = default)
+    {
+        var sortQuery = string.IsNullOrEmpty(sort) ? string.Empty : $"&sort={Uri.EscapeDataString(sort)}";
+        var response = await _httpClient.GetAsync(
+            $"/api/{_options.ApiVersion}/collections?limit={limit}&offset={offset}{sortQuery}",
+            cancellationToken);
+
+        if (!response.IsSuccessStatusCode)
+            throw await BuildApiExceptionAsync(response, null, cancellationToken);
+
+        return await response.Content.ReadFromJsonAsync<List<string>>(_jsonSerializerOptions, cancellationToken) ?? [];
+    }
+
+    /// <inheritdoc/>
+    public async Task SetCollectionLabelsAsync<TModel>(IReadOnlyDictionary<string, string> labels, CancellationToken cancellationToken = default) where TModel : class
+    {
+        ArgumentNullException.ThrowIfNull(labels);
+
+        var response = await _httpClient.PutAsJsonAsync(
+            $"/api/{_options.ApiVersion}/collections/{GetCollectionName<TModel>()}/labels",
+            labels,
+            _jsonSerializerOptions,
+            cancellationToken);
+
+        if (!response.IsSuccessStatusCode)
+            throw await BuildApiExceptionAsync(response, null, cancellationToken);
+    }
+
+    /// <inheritdoc/>
+    public async Task UpdateCollectionSchemaAsync<TModel>(CancellationToken cancellationToken = default) where TModel : class
+    {
+        var result = await SyncCollectionSchemaAsync<TModel>(cancellationToken: cancellationToken);
+        if (!result.Success)
+            throw new FenritorApiException(result.ErrorMessage ?? $"The schema of '{GetCollectionName<TModel>()}' could not be updated.");
+
+        // The model's [UniCollection(Labels = ...)] are set after the fields.
+        if (CollectionNameHelper.GetCollectionLabels<TModel>() is { } labels)
+            await SetCollectionLabelsAsync<TModel>(labels, cancellationToken);
+    }
+
+    /// <inheritdoc/>
+    public async Task<CollectionResponse<TModel>> QueryPageAsync<TModel>(string collection, string query, CancellationToken cancellationToken) where TModel : class
+    {
+        var response = await _httpClient.GetAsync($"/api/{_options.ApiVersion}/collections/{collection}{query}", cancellationToken);
+        response.EnsureSuccessStatusCode();
+
+        // Each item comes in its envelope, so system fields held in its metadata are copied back
+        // onto the model. Items whose data is null are skipped.
+        var page = await response.Content.ReadFromJsonAsync<CollectionResponse<ItemResponse<TModel>>>(_jsonSerializerOptions, cancellationToken);
+        return new CollectionResponse<TModel>
+        {
+            Data = page?.Data.Where(item => item?.Data != null).Select(item => MapSystemFieldsToModel(item.Data!, item.Metadata)).ToList() ?? [],
+            Metadata = page?.Metadata ?? new CollectionMetadata()
+        };
+    }
+
+    /// <inheritdoc/>
+    public async Task<long> QueryCountAsync(string collection, string query, CancellationToken cancellationToken)
+    {
+        var response = await _httpClient.GetAsync($"/api/{_options.ApiVersion}/collections/{collection}/count{query}", cancellationToken);
+
+        // A failed status yields 0 instead of an exception, so AnyAsync reports false in that
+        // case as well.
+        return response.IsSuccessStatusCode
+            ? await response.Content.ReadFromJsonAsync<long>(_jsonSerializerOptions, cancellationToken)
+            : 0;
+    }
+
+    /// <inheritdoc/>
+    public FenritorTransaction Transaction() => new(SendTransactionAsync, _jsonSerializerOptions);
+
+    private async Task<TransactionResponse> SendTransactionAsync(TransactionRequest request, CancellationToken cancellationToken)
+    {
+        var response = await _httpClient.PostAsJsonAsync($"/api/{_options.ApiVersion}/transactions", request, _jsonSerializerOptions, cancellationToken);
+        if (!response.IsSuccessStatusCode)
+        {
+            var exception = await BuildApiExceptionAsync(response, null, cancellationToken);
+            throw response.StatusCode == HttpStatusCode.Conflict ? new VersionMismatchException(exception.Message) : exception;
+        }
+
+        return (await response.Content.ReadFromJsonAsync<TransactionResponse>(_jsonSerializerOptions, cancellationToken))!;
+    }
+
+    /// <inheritdoc/>
+    public async Task<TModel?> UpdateIfUnchangedAsync<TModel>(TModel entity, CancellationToken cancellationToken = default) where TModel : class
+    {
+        await Transaction().Update(entity, ifUnchanged: true).CommitAsync(cancellationToken);
+        return entity;
+    }
+
+    /// <inheritdoc/>
+    public Task DeleteIfUnchangedAsync<TModel>(TModel entity, CancellationToken cancellationToken = default) where TModel : class
+        => Transaction().Delete(entity, ifUnchanged: true).CommitAsync(cancellationToken);
+
+    /// <inheritdoc/>
+    public async Task PutVolatileAsync<TModel>(TModel entity, TimeSpan? ttl = null, CancellationToken cancellationToken = default) where TModel : class
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+
+        var ttlQuery = ttl is { } expiry ? $"?ttl={(long)expiry.TotalSeconds}" : string.Empty;
+        var response = await _httpClient.PutAsJsonAsync(
+            $"/api/{_options.ApiVersion}/collections/{GetCollectionName<TModel>()}/volatile{ttlQuery}",
+            entity,
+            _jsonSerializerOptions,
+            cancellationToken);
+
+        if (!response.IsSuccessStatusCode)
+            throw await BuildApiExceptionAsync(response, await GetRequestContentAsStringAsync(entity, _jsonSerializerOptions), cancellationToken);
+    }
+
+    /// <inheritdoc/>
+    public async Task<List<TModel>> GetVolatileGroupAsync<TModel>(string group, int limit = 1000, CancellationToken cancellationToken = default) where TModel : class
+    {
+        ArgumentNullException.ThrowIfNull(group);
+
+        var page = await QueryPageAsync<TModel>(GetCollectionName<TModel>(), $"/volatile?group={Uri.EscapeDataString(group)}&limit={limit}", cancellationToken);
+        return page.Data;
+    }
+
     #region Private Methods
 
     private static string GetCollectionName<TModel>() where TModel : class
@@ -748,6 +909,17 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
     private static object GetPrimaryKeyValue<TModel>(TModel entity) where TModel : class
     {
         return PrimaryKeyHelper.GetPrimaryKeyValue(entity);
+    }
+
+    /// <summary>
+    /// The entity as the service receives it, with its id (when set) as fenritor_id.
+    /// </summary>
+    private JsonObject WithId<TModel>(TModel entity) where TModel : class
+    {
+        var item = JsonSerializer.SerializeToNode(entity, _jsonSerializerOptions)!.AsObject();
+        if (FenritorTransaction.Text(GetPrimaryKeyValue(entity)) is { } id)
+            item[SystemColumns.Id] = id;
+        return item;
     }
 
     private static string EnsureValidId(object? id, string operation)
@@ -1238,6 +1410,174 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
         response.EnsureSuccessStatusCode();
     }
 
+    /// <inheritdoc/>
+    public async Task<byte[]?> GetAssetContentAsync(Guid uid, bool includeDeleted, CancellationToken cancellationToken = default)
+    {
+        var response = await _httpClient.GetAsync(
+            $"/api/{_options.ApiVersion}/assets/{uid}{(includeDeleted ? "?includeDeleted=true" : string.Empty)}",
+            cancellationToken);
+        return response.IsSuccessStatusCode
+            ? await response.Content.ReadAsByteArrayAsync(cancellationToken)
+            : null;
+    }
+
+    /// <inheritdoc/>
+    public async Task<byte[]?> GetOriginalAssetContentAsync(Guid uid, bool includeDeleted = false, CancellationToken cancellationToken = default)
+    {
+        var response = await _httpClient.GetAsync(
+            $"/api/{_options.ApiVersion}/assets/{uid}/original{(includeDeleted ? "?includeDeleted=true" : string.Empty)}",
+            cancellationToken);
+        return response.IsSuccessStatusCode
+            ? await response.Content.ReadAsByteArrayAsync(cancellationToken)
+            : null;
+    }
+
+    /// <inheritdoc/>
+    public async Task<bool> DeleteAssetAsync(Guid uid, bool purge, bool force = false, CancellationToken cancellationToken = default)
+    {
+        var response = await _httpClient.DeleteAsync(
+            $"/api/{_options.ApiVersion}/assets/{uid}?purge={(purge ? "true" : "false")}&force={(force ? "true" : "false")}",
+            cancellationToken);
+        if (response.StatusCode == HttpStatusCode.NotFound)
+            return false;
+
+        response.EnsureSuccessStatusCode();
+        return true;
+    }
+
+    /// <inheritdoc/>
+    public async Task<AssetMetadata> UploadAsync(Guid uid, Stream content, AssetUploadOptions? options = null, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(content);
+
+        var response = await _httpClient.PostAsJsonAsync(
+            $"/api/{_options.ApiVersion}/assets/{uid}/uploads",
+            options ?? new AssetUploadOptions(),
+            _jsonSerializerOptions,
+            cancellationToken);
+        response.EnsureSuccessStatusCode();
+
+        var session = (await response.Content.ReadFromJsonAsync<UploadSession>(_jsonSerializerOptions, cancellationToken))!;
+        return await SendUploadPartsAsync(uid, session, content, cancellationToken);
+    }
+
+    /// <inheritdoc/>
+    public async Task<AssetMetadata> ResumeUploadAsync(Guid uid, string session, Stream content, AssetUploadOptions? options = null, CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(session);
+        ArgumentNullException.ThrowIfNull(content);
+
+        var response = await _httpClient.GetAsync($"/api/{_options.ApiVersion}/assets/{uid}/uploads/{session}", cancellationToken);
+        response.EnsureSuccessStatusCode();
+        var state = (await response.Content.ReadFromJsonAsync<UploadSession>(_jsonSerializerOptions, cancellationToken))!;
+
+        // The parts the service confirmed are skipped, wherever the stream stands: a seekable
+        // stream is moved past them, any other is read past them from its start.
+        long confirmedBytes = (long)state.ConfirmedParts * state.PartSize;
+        if (content.CanSeek)
+            content.Position = confirmedBytes;
+        else
+            await ReadPartAsync(content, new byte[confirmedBytes], cancellationToken);
+
+        return await SendUploadPartsAsync(uid, state, content, cancellationToken);
+    }
+
+    private async Task<AssetMetadata> SendUploadPartsAsync(Guid uid, UploadSession session, Stream content, CancellationToken cancellationToken)
+    {
+        var uploadPath = $"/api/{_options.ApiVersion}/assets/{uid}/uploads/{session.Session}";
+        var buffer = new byte[session.PartSize];
+
+        // Parts are numbered from 1; each goes to its own signed URL on the transfer client.
+        for (int part = session.ConfirmedParts + 1; ; part++)
+        {
+            int length = await ReadPartAsync(content, buffer, cancellationToken);
+            if (length == 0)
+                break;
+
+            var partResponse = await _httpClient.PostAsync($"{uploadPath}/parts/{part}", null, cancellationToken);
+            partResponse.EnsureSuccessStatusCode();
+            var target = (await partResponse.Content.ReadFromJsonAsync<UploadPart>(_jsonSerializerOptions, cancellationToken))!;
+
+            using var transferTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            transferTimeout.CancelAfter(TimeSpan.FromSeconds(_options.TransferTimeoutSeconds));
+            var putResponse = await _transferHttpClient.PutAsync(target.Url, new ByteArrayContent(buffer, 0, length), transferTimeout.Token);
+            putResponse.EnsureSuccessStatusCode();
+        }
+
+        var completeResponse = await _httpClient.PostAsync($"{uploadPath}/complete", null, cancellationToken);
+        completeResponse.EnsureSuccessStatusCode();
+        return (await completeResponse.Content.ReadFromJsonAsync<AssetMetadata>(_jsonSerializerOptions, cancellationToken))!;
+    }
+
+    /// <summary>
+    /// Fills the buffer from the stream, short only at its end; returns the bytes read.
+    /// </summary>
+    private static async Task<int> ReadPartAsync(Stream content, byte[] buffer, CancellationToken cancellationToken)
+        => await content.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false, cancellationToken);
+
+    private sealed class UploadSession
+    {
+        public string Session { get; set; } = string.Empty;
+        public int PartSize { get; set; }
+        public int ConfirmedParts { get; set; }
+    }
+
+    private sealed class UploadPart
+    {
+        public string Url { get; set; } = string.Empty;
+    }
+
+    /// <inheritdoc/>
+    public async Task<AssetQuotaUsage> GetQuotaUsageAsync(string? scope = null, CancellationToken cancellationToken = default)
+    {
+        var response = await _httpClient.GetAsync(
+            $"/api/{_options.ApiVersion}/assets/quota{(scope is null ? string.Empty : "?scope=" + Uri.EscapeDataString(scope))}",
+            cancellationToken);
+        response.EnsureSuccessStatusCode();
+        return (await response.Content.ReadFromJsonAsync<AssetQuotaUsage>(_jsonSerializerOptions, cancellationToken))!;
+    }
+
+    /// <inheritdoc/>
+    public async Task<TransferOrder> GetDownloadUrlAsync(Guid uid, AssetTransform? transform = null, bool original = false, bool inline = false, CancellationToken cancellationToken = default)
+        => await RequestDownloadAsync(uid, transform, original, inline, cancellationToken)
+            ?? throw new FenritorApiException(404, "NOT_FOUND", $"Asset '{uid}' was not found.");
+
+    /// <inheritdoc/>
+    public async Task<Stream?> DownloadAsync(Guid uid, AssetTransform? transform = null, bool original = false, CancellationToken cancellationToken = default)
+    {
+        // Orders are kept per content asked for, so a repeated download reuses the signed URL.
+        var key = $"{uid}?{transform?.ToQueryString()}&original={original}";
+        var order = _downloadUrls.Get(key);
+        if (order == null)
+        {
+            order = await RequestDownloadAsync(uid, transform, original, inline: false, cancellationToken);
+            if (order == null)
+                return null;
+            _downloadUrls.Put(key, order, _options.DownloadUrlCacheSeconds);
+        }
+
+        var response = await _transferHttpClient.GetAsync(order.Url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        if (response.StatusCode == HttpStatusCode.NotFound)
+            return null;
+
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsStreamAsync(cancellationToken);
+    }
+
+    private async Task<TransferOrder?> RequestDownloadAsync(Guid uid, AssetTransform? transform, bool original, bool inline, CancellationToken cancellationToken)
+    {
+        var transformQuery = transform?.ToQueryString();
+        var response = await _httpClient.PostAsync(
+            $"/api/{_options.ApiVersion}/assets/{uid}/download?{(string.IsNullOrEmpty(transformQuery) ? string.Empty : transformQuery + "&")}original={(original ? "true" : "false")}&inline={(inline ? "true" : "false")}",
+            null,
+            cancellationToken);
+        if (response.StatusCode == HttpStatusCode.NotFound)
+            return null;
+
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<TransferOrder>(_jsonSerializerOptions, cancellationToken);
+    }
+
     #endregion
 
     /// <summary>
@@ -1248,5 +1588,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient
         // The HttpClient is owned by this instance once passed in; disposing the client disposes
         // it, so it must not be shared with code that outlives this object.
         _httpClient.Dispose();
+        if (_ownsTransferHttpClient)
+            _transferHttpClient.Dispose();
     }
 }

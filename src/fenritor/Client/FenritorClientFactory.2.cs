@@ -4,7 +4,7 @@ using System.Net.Http.Headers;
 using Microsoft.Extensions.Options;
 using Fenritor.Interfaces;
 
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// Default implementation of IFenritorClientFactory

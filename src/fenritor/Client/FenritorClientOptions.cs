@@ -7,7 +7,7 @@ namespace fenritor.Client
     /// <summary>
     /// Configuration options for a Fenritor client.
     /// </summary>
-    public class FenritorClientOptions
+    public partial class FenritorClientOptions
     {
         /// <summary>
         /// The default name used for the default Fenritor client: <see cref="DefaultClientName"/>.

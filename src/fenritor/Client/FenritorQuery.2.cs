@@ -1,11 +1,11 @@
 using System.Linq.Expressions;
 using System.Net.Http.Json;
 using System.Reflection;
-using Fenritor.Client.Attributes;
-using Fenritor.Client.Utilities;
+using fenritor.Client.Attributes;
+using fenritor.Client.Utilities;
 using fenritor.Models;
 
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// Query builder for Fenritor collections with LINQ-like syntax

@@ -1,9 +1,9 @@
 using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
 using System.Reflection;
-using Fenritor.Client.Attributes;
+using fenritor.Client.Attributes;
 
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// Provides LINQ extension methods for FenritorQuery to enable LINQ-style query composition.

@@ -1,7 +1,7 @@
 using System.Linq.Expressions;
 using System.Reflection;
 
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// Adapts a <see cref="FenritorQuery{T}"/> to <see cref="IQueryable{T}"/> so

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using fenritor.Models;
 
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// Fenritor SaaSクライアントのインターフェースです。

@@ -156,12 +156,12 @@ public interface IFenritorClient : IAssetClient
     // Field Management
     // ============================================
 
-    Task<bool> AddFieldAsync<TModel>(string fieldName, string fieldType, FieldOptions? options = null, CancellationToken cancellationToken = default) where TModel : class;
+    Task<bool> AddFieldAsync<TModel>(string fieldName, string fieldType, UniFieldOptions? options = null, CancellationToken cancellationToken = default) where TModel : class;
     /// <summary>
     /// Unlike AddFieldAsync, options is required here. TModel selects the collection and the field
     /// is addressed by a plain string, so the compiler does not check it against the model.
     /// </summary>
-    Task<bool> UpdateFieldAsync<TModel>(string fieldName, FieldOptions options, CancellationToken cancellationToken = default) where TModel : class;
+    Task<bool> UpdateFieldAsync<TModel>(string fieldName, UniFieldOptions options, CancellationToken cancellationToken = default) where TModel : class;
     /// <summary>
     /// As with the other field calls, TModel selects the collection and fieldName is only a string,
     /// with nothing tying it to a property of TModel.

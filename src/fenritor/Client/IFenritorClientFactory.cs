@@ -1,4 +1,4 @@
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// Fenritor SaaSクライアントファクトリーのインターフェースです。

@@ -1,4 +1,4 @@
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// リトライ遅延戦略

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// Extension methods to register Fenritor.Client in IServiceCollection.
@@ -20,6 +20,7 @@ public static class ServiceCollectionExtensions
         // The factory and client are transient, so every resolution of IFenritorClient asks the
         // factory for a fresh client; calling this more than once adds duplicate registrations and
         // the last one wins on resolution.
+        services.AddHttpClient();
         services.AddTransient<IFenritorClientFactory, FenritorClientFactory>();
         services.AddTransient<IFenritorClient>(provider =>
         {
@@ -41,9 +42,8 @@ public static class ServiceCollectionExtensions
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(configureOptions);
 
-        // Options.DefaultName is the empty name, so this delegate configures the same options the
-        // parameterless CreateClient reads.
-        services.Configure(Options.DefaultName, configureOptions);
+        // DefaultClientName is the name the parameterless CreateClient reads.
+        services.Configure(FenritorClientOptions.DefaultClientName, configureOptions);
         // Registration happens after Configure here, but order does not matter to the options
         // system; all delegates for a name run when the options are first built.
         services.AddFenritorClient();
@@ -65,6 +65,7 @@ public static class ServiceCollectionExtensions
             throw new ArgumentException("Client name cannot be null or whitespace.", nameof(name));
         }
 
+        services.AddHttpClient();
         services.AddTransient<IFenritorClientFactory, FenritorClientFactory>();
         // Only one IFenritorClient registration resolves directly, so registering several names
         // this way leaves the last name as the injected client; others must come from the factory.

@@ -1,4 +1,4 @@
-namespace Fenritor.Client;
+namespace fenritor.Client;
 
 /// <summary>
 /// システムカラム名の定義

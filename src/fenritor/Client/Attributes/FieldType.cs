@@ -1,4 +1,4 @@
-namespace Fenritor.Client.Attributes;
+namespace fenritor.Client.Attributes;
 
 /// <summary>
 /// Auto is last, so adding kinds before it shifts its underlying value.

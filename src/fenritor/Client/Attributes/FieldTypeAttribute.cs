@@ -1,4 +1,4 @@
-namespace Fenritor.Client.Attributes;
+namespace fenritor.Client.Attributes;
 
 /// <summary>
 /// Only one kind per property, and subclasses overriding the property do not inherit it, so each

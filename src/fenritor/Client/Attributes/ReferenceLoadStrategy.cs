@@ -1,4 +1,4 @@
-namespace Fenritor.Client.Attributes;
+namespace fenritor.Client.Attributes;
 
 /// <summary>
 /// ナビゲーションプロパティの読み込み戦略

@@ -1,24 +1,17 @@
-namespace Fenritor.Client.Attributes;
+namespace fenritor.Client.Attributes;
 
 /// <summary>
 /// Specifies the collection used by the client library.
 /// Applied to a class that represents a database collection.
 /// </summary>
-/// <param name="name">The name of the collection.</param>
 /// <remarks>
 /// The Version property allows tracking schema changes over time.
 /// The Description property provides human-readable documentation.
 /// Use IsDeprecated to mark collections that should no longer be used,
 /// and DeprecationReason to explain the deprecation.
 /// </remarks>
-[AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = false)]
-public sealed class UniCollectionAttribute(string name) : Attribute
+public sealed partial class UniCollectionAttribute
 {
-    /// <summary>
-    /// Gets the name of the collection.
-    /// </summary>
-    public string Name { get; } = name;
-
     /// <summary>
     /// Gets or sets the schema version of this collection.
     /// </summary>

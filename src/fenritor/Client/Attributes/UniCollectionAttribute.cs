@@ -1,7 +1,7 @@
 namespace fenritor.Client.Attributes;
 
 [AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = false)]
-public sealed class UniCollectionAttribute : Attribute
+public sealed partial class UniCollectionAttribute : Attribute
 {
     public string Name { get; }
 

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace Fenritor.Client.Attributes;
+namespace fenritor.Client.Attributes;
 
 /// <summary>
 /// Specifies a custom JSON converter type to be used by the client library

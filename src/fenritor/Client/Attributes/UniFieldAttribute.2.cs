@@ -1,4 +1,4 @@
-namespace Fenritor.Client.Attributes;
+namespace fenritor.Client.Attributes;
 
 /// <summary>
 /// Specifies additional metadata for a field in a database collection.

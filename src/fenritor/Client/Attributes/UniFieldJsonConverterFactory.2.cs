@@ -2,7 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Reflection;
 
-namespace Fenritor.Client.Attributes;
+namespace fenritor.Client.Attributes;
 
 public class UniFieldJsonConverterFactory : JsonConverterFactory
 {

@@ -1,9 +1,9 @@
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Fenritor.Client.Attributes;
+using fenritor.Client.Attributes;
 
-namespace Fenritor.Client.Encryption;
+namespace fenritor.Client.Encryption;
 
 /// <summary>
 /// JSON converter that handles encryption/decryption of fields during serialization.

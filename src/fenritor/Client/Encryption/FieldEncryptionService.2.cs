@@ -4,9 +4,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using Fenritor.Client.Attributes;
+using fenritor.Client.Attributes;
 
-namespace Fenritor.Client.Encryption;
+namespace fenritor.Client.Encryption;
 
 /// <summary>
 /// Provides field-level encryption and decryption capabilities matching the server implementation.

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
 
-namespace Fenritor.Client.Exceptions;
+namespace fenritor.Client.Exceptions;
 
 /// <summary>
 /// Provides a comprehensive taxonomy of error codes for the Fenritor framework.

@@ -3,92 +3,13 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace Fenritor.Client.Exceptions;
+namespace fenritor.Client.Exceptions;
 
 /// <summary>
 /// Exception carrying a standard API error: status code, error code and context.
 /// </summary>
-public class FenritorApiException : Exception
+public partial class FenritorApiException
 {
-    /// <summary>
-    /// The HTTP status code for the error.
-    /// </summary>
-    public int StatusCode { get; set; } = 500;
-
-    /// <summary>
-    /// Machine-readable code (e.g., VALIDATION_ERROR).
-    /// </summary>
-    public string ErrorCode { get; set; } = "INTERNAL_SERVER_ERROR";
-
-    /// <summary>
-    /// ISO-8601 Timestamp.
-    /// </summary>
-    public DateTime Timestamp { get; set; } = DateTime.UtcNow;
-
-    /// <summary>
-    /// For schema drift or validation errors, specifies the field path.
-    /// </summary>
-    public string[] Path { get; set; }
-
-    /// <summary>
-    /// Additional context about the error.
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public Dictionary<string, object> Context { get; set; }
-
-    /// <summary>
-    /// Database-specific error message (if any).
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string DatabaseError { get; set; }
-
-    /// <summary>
-    /// Name of the collection associated with the error.
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string CollectionName { get; set; }
-
-    /// <summary>
-    /// Operation type associated with the error.
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string OperationType { get; set; }
-
-    /// <summary>
-    /// Creates a new default API exception.
-    /// </summary>
-    public FenritorApiException() : base() { }
-
-    /// <summary>
-    /// Creates a new API exception with the specified message.
-    /// </summary>
-    public FenritorApiException(string message) : base(message) { }
-
-    /// <summary>
-    /// Creates a new API exception with the specified message and inner exception.
-    /// </summary>
-    public FenritorApiException(string message, Exception innerException) : base(message, innerException) { }
-
-    /// <summary>
-    /// Creates a new API exception with the specified parameters.
-    /// </summary>
-    public FenritorApiException(int statusCode, string errorCode, string message) : base(message)
-    {
-        // The status is taken as given and is not checked against the status that ErrorCodes maps
-        // for this code.
-        StatusCode = statusCode;
-        ErrorCode = errorCode;
-    }
-
-    /// <summary>
-    /// Creates a new API exception with the specified parameters and inner exception.
-    /// </summary>
-    public FenritorApiException(int statusCode, string errorCode, string message, Exception innerException) : base(message, innerException)
-    {
-        StatusCode = statusCode;
-        ErrorCode = errorCode;
-    }
-
     /// <summary>
     /// Creates an exception from an error code.
     /// </summary>
@@ -246,42 +167,5 @@ public class FenritorApiException : Exception
                 { "field", fieldName }
             }
         };
-    }
-
-    /// <summary>
-    /// Converts to JSON.
-    /// </summary>
-    public string ToJson()
-    {
-        // Serializes all public properties, including inherited Exception members such as Message
-        // and StackTrace; null values are dropped and the output is indented. A Context value that
-        // cannot be serialized makes this throw.
-        return JsonSerializer.Serialize(this, new JsonSerializerOptions
-        {
-            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-            WriteIndented = true
-        });
-    }
-
-    /// <summary>
-    /// Determines whether this is a client error (4xx).
-    /// </summary>
-    [JsonIgnore]
-    public bool IsClientError => StatusCode >= 400 && StatusCode < 500;
-
-    /// <summary>
-    /// Determines whether this is a server error (5xx).
-    /// </summary>
-    [JsonIgnore]
-    public bool IsServerError => StatusCode >= 500 && StatusCode < 600;
-
-    /// <summary>
-    /// Returns a string representation of the error.
-    /// </summary>
-    public override string ToString()
-    {
-        // Replaces the base format, so the stack trace and inner exception do not appear in this
-        // string.
-        return $"[FenritorApiException: {ErrorCode} ({StatusCode})] {Message}";
     }
 }

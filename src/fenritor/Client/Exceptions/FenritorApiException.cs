@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace fenritor.Client.Exceptions;
 
-public class FenritorApiException : Exception
+public partial class FenritorApiException : Exception
 {
     /// <summary>
     /// Defaults describe an internal server error, which the constructors without a status code

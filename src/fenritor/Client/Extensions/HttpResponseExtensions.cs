@@ -1,7 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 
-namespace Fenritor.Client.Extensions;
+namespace fenritor.Client.Extensions;
 
 /// <summary>
 /// Extension methods for working with HttpResponseMessage.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Fenritor.Client.Metrics;
+namespace fenritor.Client.Metrics;
 
 /// <summary>
 /// Represents a histogram for metric distribution.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Fenritor.Client.Metrics;
+namespace fenritor.Client.Metrics;
 
 /// <summary>
 /// Represents a recorded metric point.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Fenritor.Client.Metrics;
+namespace fenritor.Client.Metrics;
 
 /// <summary>
 /// Represents exported metrics data.

@@ -1,4 +1,4 @@
-namespace Fenritor.Client.Metrics;
+namespace fenritor.Client.Metrics;
 
 /// <summary>
 /// Holds metrics for a single operation.

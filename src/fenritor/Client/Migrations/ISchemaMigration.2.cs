@@ -1,4 +1,4 @@
-namespace Fenritor.Client.Migrations;
+namespace fenritor.Client.Migrations;
 
 /// <summary>
 /// スキーママイグレーション実行クラスのインターフェース（非ジェネリック）

@@ -1,4 +1,4 @@
-namespace Fenritor.Client.Migrations;
+namespace fenritor.Client.Migrations;
 
 /// <summary>
 /// Attribute to mark a model class with migration module information

@@ -1,4 +1,4 @@
-namespace Fenritor.Client.Migrations;
+namespace fenritor.Client.Migrations;
 
 /// <summary>
 /// Base class for migrations that implements the core logic

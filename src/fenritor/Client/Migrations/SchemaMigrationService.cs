@@ -1,5 +1,5 @@
 using fenritor.Client.Attributes;
-using fenritor.Client.Models;
+using fenritor.Models;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;

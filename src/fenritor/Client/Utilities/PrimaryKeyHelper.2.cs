@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 using System.Reflection;
-using Fenritor.Client.Attributes;
+using fenritor.Client.Attributes;
 
-namespace Fenritor.Client.Utilities;
+namespace fenritor.Client.Utilities;
 
 /// <summary>
 /// Helper class for getting primary key field/property metadata and values from models.

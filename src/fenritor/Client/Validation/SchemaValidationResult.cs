@@ -1,4 +1,4 @@
-namespace Fenritor.Client.Validation;
+namespace fenritor.Client.Validation;
 
 /// <summary>
 /// Represents the result of schema validation

@@ -1,9 +1,9 @@
 using System.ComponentModel.DataAnnotations;
 using System.Reflection;
-using Fenritor.Client.Attributes;
-using Fenritor.Client.Migrations;
+using fenritor.Client.Attributes;
+using fenritor.Client.Migrations;
 
-namespace Fenritor.Client.Validation;
+namespace fenritor.Client.Validation;
 
 /// <summary>
 /// Validates data structure against the model type definition

@@ -1,0 +1,1 @@
+namespace FenritorServer; public partial class StandIn { private void MapAssets(WebApplication app) { } }

@@ -1,0 +1,55 @@
+using fenritor.Client.Attributes;
+
+namespace fenritor.Tests;
+
+public enum Kind { Novel, ShortStory }
+
+[UniCollection("Authors")]
+public class Author
+{
+    [UniSystemField("id")]
+    public string? Id { get; set; }
+
+    [UniField("name", IsRequired = true)]
+    public string Name { get; set; } = string.Empty;
+}
+
+[UniCollection("Books", Labels = ["team=library", "tier=gold"])]
+public class Book
+{
+    [UniSystemField("id")]
+    public string? Id { get; set; }
+
+    [UniSystemField("index")]
+    public long Index { get; set; }
+
+    [UniSystemField("createdAt")]
+    public DateTime? CreatedAt { get; set; }
+
+    [UniSystemField("updatedAt")]
+    public DateTimeOffset? UpdatedAt { get; set; }
+
+    [UniSystemField("version")]
+    public string? Version { get; set; }
+
+    [UniField("title", IsRequired = true)]
+    public string Title { get; set; } = string.Empty;
+
+    [UniField("pages", IsIndexed = true)]
+    public int Pages { get; set; }
+
+    [UniField("kind")]
+    public Kind Kind { get; set; }
+
+    [UniField("published")]
+    public DateTime Published { get; set; }
+
+    [UniField("inPrint")]
+    public bool InPrint { get; set; }
+
+    [UniReference(typeof(Author))]
+    public string? AuthorId { get; set; }
+
+    [UniField("Group_")]
+    public string? Group { get; set; }
+}
