@@ -383,6 +383,13 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
             return false;
         }
 
+        // An enum compared with == reaches here as its number (Convert(x.Kind) == 1); it is turned
+        // back into the enum so that it is sent as the enum is stored.
+        if (value is not null and not Enum && (Nullable.GetUnderlyingType(field.Type) ?? field.Type) is { IsEnum: true } enumType)
+        {
+            value = Enum.ToObject(enumType, value);
+        }
+
         var escapedName = EscapeFilterValue(GetFieldName(field));
         // Only == and != have a null form. Any other operator against null yields an empty
         // condition and false, so the leaf falls through to the other translators and finally to
@@ -479,7 +486,9 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
         }
 
         Expression collection, item;
-        if (call is { Object: null, Arguments.Count: 2 })
+        // MemoryExtensions.Contains(span, value, comparer) is what C# 14 binds array.Contains(x.F)
+        // to; its comparer argument is null and is passed over.
+        if (call is { Object: null, Arguments.Count: 2 } or { Object: null, Arguments.Count: 3, Arguments: [_, _, ConstantExpression { Value: null }] })
         {
             (collection, item) = (call.Arguments[0], call.Arguments[1]);
         }
@@ -548,7 +557,7 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
 
     /// <summary>
     /// Values are formatted with the invariant culture so the text does not depend on the machine's
-    /// locale. Enums are sent by name.
+    /// locale. Enums are sent as the serializer writes them, by name in snake case.
     /// </summary>
     internal static string FormatFilterValue(object value) => value switch
     {
@@ -557,7 +566,7 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
         DateOnly date => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
         TimeOnly time => time.ToString("HH:mm:ss.FFFFFFF", System.Globalization.CultureInfo.InvariantCulture),
         bool boolean => boolean ? bool.TrueString : bool.FalseString,
-        Enum @enum => @enum.ToString(),
+        Enum @enum => System.Text.Json.JsonSerializer.SerializeToElement(@enum, @enum.GetType(), FenritorJsonSerializerOptions.Default).GetString()!,
         IFormattable formattable => formattable.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
         _ => value.ToString() ?? string.Empty
     };
