@@ -520,7 +520,7 @@ public partial class StandIn
                 {
                     "create" => Create(collection, Body(operation)),
                     "update" => Update(collection, stored!.Id, Body(operation)),
-                    "delete" => collection.Items.Remove(stored!.Id) ? stored : stored,
+                    "delete" => Removed(collection, stored!),
                     "check" => stored!,
                     _ => throw new Refused(Error(400, "VALIDATION_ERROR", $"Unknown operation '{operation.Op}'."))
                 };
@@ -534,6 +534,12 @@ public partial class StandIn
                 collection.Items = items;
             return refused.Result;
         }
+    }
+
+    private static Item Removed(Collection collection, Item item)
+    {
+        collection.Items.Remove(item.Id);
+        return item;
     }
 
     private static JsonObject Body(TransactionOperation operation)
