@@ -30,7 +30,11 @@ public class StandInOptions
 /// </summary>
 public partial class StandIn
 {
-    internal static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
+    internal static readonly JsonSerializerOptions Json = new()
+    {
+        PropertyNameCaseInsensitive = true,
+        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter(JsonNamingPolicy.SnakeCaseLower) }
+    };
 
     private readonly Lock _lock = new();
     private readonly StandInOptions _options;
