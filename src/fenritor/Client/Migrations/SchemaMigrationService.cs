@@ -50,7 +50,7 @@ public class SchemaMigrationService
     public SchemaVersionInfo GetSchemaVersionInfo(Type modelType)
     {
         // The factory may run more than once under contention, but only one result is stored. The
-        // version falls back to 1 when the type has no SchemaVersionAttribute.
+        // version comes from SchemaVersionAttribute, else UniCollectionAttribute, else 1.
         return _schemaVersions.GetOrAdd(modelType, type =>
         {
             var versionAttr = type.GetCustomAttributes(typeof(SchemaVersionAttribute), false)
@@ -63,7 +63,7 @@ public class SchemaMigrationService
             return new SchemaVersionInfo
             {
                 ModelType = type,
-                CurrentVersion = versionAttr?.Version ?? 1,
+                CurrentVersion = GetSchemaVersionFromAttributes(type),
                 IsBreakingChange = versionAttr?.IsBreakingChange ?? false,
                 Description = versionAttr?.Description,
                 IntroducedDate = versionAttr?.IntroducedDate ?? DateTime.MinValue,

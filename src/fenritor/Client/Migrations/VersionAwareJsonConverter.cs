@@ -42,19 +42,13 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
                 // If versions match, deserialize normally
                 if (documentVersion == currentVersion)
                 {
-                    // Uses the same options, so this converter is resolved again for T; the
-                    // factory still yields a converter for T, because removing this instance does
-                    // not remove the factory.
-                    return JsonSerializer.Deserialize<T>(rawData, options);
+                    // Read without this converter and its factory, so T is not resolved back here.
+                    return JsonSerializer.Deserialize<T>(rawData, WithoutVersioning(options));
                 }
 
                 // Version mismatch - need to migrate
                 // Temporarily remove this converter to avoid recursion
-                var tempOptions = new JsonSerializerOptions(options);
-                // Removes only this instance; if the converter came from
-                // VersionAwareJsonConverterFactory, the factory can still supply a new converter
-                // for the type.
-                tempOptions.Converters.Remove(this);
+                var tempOptions = WithoutVersioning(options);
 
                 // Deserialize with original structure (without version-aware converter)
                 var originalData = JsonSerializer.Deserialize(rawData, typeToConvert, tempOptions);
@@ -80,9 +74,9 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
                         if (migratedData != null)
                         {
                             // Round-trip the migrated data into the target type
-                            var migratedBytes = JsonSerializer.SerializeToUtf8Bytes<object>(migratedData, options);
+                            var migratedBytes = JsonSerializer.SerializeToUtf8Bytes<object>(migratedData, tempOptions);
                             var migratedReader = new Utf8JsonReader(migratedBytes);
-                            return JsonSerializer.Deserialize<T>(ref migratedReader, options);
+                            return JsonSerializer.Deserialize<T>(ref migratedReader, tempOptions);
                         }
                     }
                     catch (Exception)
@@ -96,7 +90,7 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
             }
 
             // No version info or migration not applied - deserialize as-is
-            return JsonSerializer.Deserialize<T>(root.GetRawText(), options);
+            return JsonSerializer.Deserialize<T>(root.GetRawText(), WithoutVersioning(options));
         }
         catch (JsonException)
         {
@@ -117,8 +111,7 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
                     if (documentVersion != currentVersion)
                     {
                         // Temporarily remove this converter
-                        var tempOptions = new JsonSerializerOptions(options);
-                        tempOptions.Converters.Remove(this);
+                        var tempOptions = WithoutVersioning(options);
                         
                         var originalData = JsonSerializer.Deserialize(root.GetRawText(), typeToConvert, tempOptions);
                         if (originalData != null)
@@ -147,9 +140,26 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
         if (value == null)
             return;
 
-        // Serialize the object normally
-        JsonSerializer.Serialize(writer, value, value.GetType(), options);
+        // Serialize the object normally, without this converter and its factory
+        JsonSerializer.Serialize(writer, value, value.GetType(), WithoutVersioning(options));
     }
+
+    /// <summary>
+    /// The options without the version-aware converters, built once: reading or writing T with
+    /// them does not come back to this converter.
+    /// </summary>
+    private JsonSerializerOptions WithoutVersioning(JsonSerializerOptions options)
+    {
+        if (_plainOptions is { } cached)
+            return cached;
+
+        var plain = new JsonSerializerOptions(options);
+        foreach (var converter in plain.Converters.Where(c => c is VersionAwareJsonConverter<T> or VersionAwareJsonConverterFactory).ToList())
+            plain.Converters.Remove(converter);
+        return _plainOptions = plain;
+    }
+
+    private JsonSerializerOptions? _plainOptions;
 }
 
 /// <summary>
