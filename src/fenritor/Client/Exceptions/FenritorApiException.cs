@@ -66,11 +66,16 @@ public partial class FenritorApiException : Exception
     public string ToJson()
     {
         // Serializing the exception itself also writes base Exception members that
-        // System.Text.Json can reach.
+        // System.Text.Json can reach; TargetSite, the method that threw, is reflection data that
+        // can't be written, so it is left out.
         return JsonSerializer.Serialize(this, new JsonSerializerOptions
         {
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-            WriteIndented = true
+            WriteIndented = true,
+            TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver
+            {
+                Modifiers = { info => info.Properties.Where(p => p.Name == nameof(TargetSite)).ToList().ForEach(p => p.ShouldSerialize = (_, _) => false) }
+            }
         });
     }
 
