@@ -32,12 +32,13 @@ public class SetupTests
         await using var server = await TestServer.StartAsync();
         var services = new ServiceCollection();
         fenritor.Client.Extensions.ServiceCollectionExtensions.AddFenritorClient(services, options => { options.Url = server.Url; options.AllowInsecureHttp = true; });
-        fenritor.Client.Extensions.ServiceCollectionExtensions.AddFenritorClient(services, "reports", options => { options.Url = server.Url; options.AllowInsecureHttp = true; });
+        fenritor.Client.Extensions.ServiceCollectionExtensions.AddFenritorClient(services, "reports", options => { options.Url = server.Url; options.AllowInsecureHttp = true; options.TimeoutSeconds = 7; });
         using var provider = services.BuildServiceProvider();
 
         Assert.Equal(FenritorClientOptions.DefaultClientName, provider.GetRequiredService<IFenritorClient>().Name);
         var keyed = provider.GetRequiredKeyedService<IFenritorClient>("reports");
         Assert.Equal("reports", keyed.Name);
+        Assert.Equal(TimeSpan.FromSeconds(7), ((FenritorClient)keyed).HttpClient.Timeout);
         Assert.True(await keyed.EnsureCollectionExistsAsync<Author>());
     }
 
