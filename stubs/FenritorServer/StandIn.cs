@@ -371,13 +371,13 @@ public partial class StandIn
         }));
     }
 
-    private static void AddField(Collection collection, string name, string type, FieldDefinition options)
+    private void AddField(Collection collection, string name, string type, FieldDefinition options)
     {
         options.Name = name;
         options.Type = type;
         options.Order = collection.Fields.Count;
         collection.Fields.Add(options);
-        collection.Updated = DateTime.UtcNow;
+        collection.Updated = Now;
     }
 
     /// <summary>Runs a write against a collection; a refused write answers its error and changes nothing.</summary>

@@ -32,7 +32,7 @@ public class ErrorTests
 
         var limited = FenritorApiException.RateLimited(30);
         Assert.Equal((429, 30), (limited.StatusCode, (int)limited.Context!["retryAfter"]));
-        Assert.Equal(["title"], FenritorApiException.ValidationError("Title is required.", ["title"]).Path);
+        Assert.Equal(["title"], FenritorApiException.ValidationError("Title is required.", ["title"]).Path!);
         Assert.Equal(ErrorCodes.COLLECTION_NOT_FOUND, FenritorApiException.CollectionNotFound("Books").ErrorCode);
         Assert.Equal("[FenritorApiException: DUPLICATE_KEY (409)] " + fromCode.Message, fromCode.ToString());
 

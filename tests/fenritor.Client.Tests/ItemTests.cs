@@ -100,7 +100,7 @@ public class ItemTests
         await client.CreateCollectionAsync<Book>();
         var invalid = await Assert.ThrowsAsync<FenritorApiException>(() => client.CreateAsync(new Book { Title = null! }));
         Assert.Equal((400, "VALIDATION_ERROR"), (invalid.StatusCode, invalid.ErrorCode));
-        Assert.Equal(["title"], invalid.Path);
+        Assert.Equal(["title"], invalid.Path!);
     }
 
     [Fact]
