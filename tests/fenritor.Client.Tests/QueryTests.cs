@@ -133,7 +133,7 @@ public class QueryTests
             seen.Add(book);
 
         Assert.Equal(2, seen.Count);
-        Assert.Equal(["?offset=0&limit=2", "?offset=2&limit=2"], executor.Queries.Select(q => q[q.IndexOf("&offset")..].Replace("&offset", "?offset")));
+        Assert.Equal(["&offset=0&limit=2", "&offset=2&limit=2"], executor.Queries.Select(q => q[q.IndexOf("&offset")..]));
     }
 
     private sealed class EndlessExecutor : IFenritorQueryExecutor
