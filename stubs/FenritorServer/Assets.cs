@@ -118,7 +118,7 @@ public partial class StandIn
                 if (context.Request.Query["purge"] == "true")
                     _assets.Remove(uid);
                 else if (asset!.Metadata.IsDeleted && context.Request.Query["force"] != "true")
-                    return Error(404, "NOT_FOUND", $"Asset '{uid}' is already deleted.");
+                    return Error(404, "ITEM_NOT_FOUND", $"Asset '{uid}' is already deleted.");
                 else
                     asset.Metadata.IsDeleted = true;
                 return Answer(true);
@@ -168,7 +168,7 @@ public partial class StandIn
                 if (FindUpload(uid, session, out var asset, out var upload) is { } missing)
                     return missing;
                 if (upload!.Confirmed != upload.Parts.Count)
-                    return Error(409, "UPLOAD_INCOMPLETE", $"Upload '{session}' misses part {upload.Confirmed + 1}.");
+                    return Error(409, "CONFLICT", $"Upload '{session}' misses part {upload.Confirmed + 1}.");
                 var content = upload.Parts.OrderBy(p => p.Key).SelectMany(p => p.Value).ToArray();
                 if (UsedBytes() - asset!.Metadata.Size + content.Length > _options.QuotaCapBytes)
                     return Error(413, "QUOTA_EXCEEDED", $"Storing {content.Length} bytes would pass the cap of {_options.QuotaCapBytes}.");
@@ -193,7 +193,7 @@ public partial class StandIn
                 if (Find(uid, out var asset) is { } missing)
                     return missing;
                 if (asset!.Metadata.IsDeleted)
-                    return Error(404, "NOT_FOUND", $"Asset '{uid}' is deleted.");
+                    return Error(404, "ITEM_NOT_FOUND", $"Asset '{uid}' is deleted.");
                 var (token, url, expires) = Sign(context, "content", new Grant(uid, null, 0, original, default));
                 return Answer(new TransferOrder
                 {
@@ -212,7 +212,7 @@ public partial class StandIn
             lock (_lock)
             {
                 if (Granted(token) is not { Session: { } session } grant)
-                    return Error(403, "FORBIDDEN", "The signed URL was not issued here or has expired.");
+                    return Error(403, "PERMISSION_DENIED", "The signed URL was not issued here or has expired.");
                 if (FindUpload(grant.Uid, session, out _, out var upload) is { } missing)
                     return missing;
                 upload!.Parts[grant.Part] = body.ToArray();
@@ -225,7 +225,7 @@ public partial class StandIn
             lock (_lock)
             {
                 if (Granted(token) is not { Session: null } grant)
-                    return Error(403, "FORBIDDEN", "The signed URL was not issued here or has expired.");
+                    return Error(403, "PERMISSION_DENIED", "The signed URL was not issued here or has expired.");
                 if (Find(grant.Uid, out var asset) is { } missing)
                     return missing;
                 return Results.Bytes((grant.Original ? asset!.Original : asset!.Content) ?? [], "application/octet-stream");
@@ -241,12 +241,12 @@ public partial class StandIn
     private long UsedBytes() => _assets.Values.Sum(a => a.Metadata.Size);
 
     private IResult? Find(Guid uid, out Asset? asset)
-        => _assets.TryGetValue(uid, out asset) ? null : Error(404, "NOT_FOUND", $"Asset '{uid}' does not exist.");
+        => _assets.TryGetValue(uid, out asset) ? null : Error(404, "ITEM_NOT_FOUND", $"Asset '{uid}' does not exist.");
 
     private IResult? FindUpload(Guid uid, string session, out Asset? asset, out Upload? upload)
     {
         upload = null;
-        return Find(uid, out asset) ?? (asset!.Uploads.TryGetValue(session, out upload) ? null : Error(404, "NOT_FOUND", $"Upload '{session}' does not exist."));
+        return Find(uid, out asset) ?? (asset!.Uploads.TryGetValue(session, out upload) ? null : Error(404, "ITEM_NOT_FOUND", $"Upload '{session}' does not exist."));
     }
 
     private static IResult Store(Asset asset, byte[] content)
@@ -263,9 +263,9 @@ public partial class StandIn
             if (Find(uid, out var asset) is { } missing)
                 return missing;
             if (asset!.Metadata.IsDeleted && context.Request.Query["includeDeleted"] != "true")
-                return Error(404, "NOT_FOUND", $"Asset '{uid}' is deleted.");
+                return Error(404, "ITEM_NOT_FOUND", $"Asset '{uid}' is deleted.");
             var bytes = original ? asset.Original : asset.Content;
-            return bytes == null ? Error(404, "NOT_FOUND", $"Asset '{uid}' has no content.") : Results.Bytes(bytes, "application/octet-stream");
+            return bytes == null ? Error(404, "ITEM_NOT_FOUND", $"Asset '{uid}' has no content.") : Results.Bytes(bytes, "application/octet-stream");
         }
     }
 

@@ -114,7 +114,7 @@ public static class Filter
         switch (node.GetValueKind())
         {
             case JsonValueKind.Number when decimal.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number):
-                return node.GetValue<decimal>().CompareTo(number);
+                return decimal.Parse(node.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture).CompareTo(number);
             case JsonValueKind.True or JsonValueKind.False when bool.TryParse(value, out var flag):
                 return node.GetValue<bool>().CompareTo(flag);
             default:

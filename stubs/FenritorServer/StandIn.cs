@@ -116,7 +116,7 @@ public partial class StandIn
             lock (_lock)
             {
                 if (_collections.ContainsKey(request.Name))
-                    return Error(409, "COLLECTION_EXISTS", $"Collection '{request.Name}' already exists.");
+                    return Error(409, "ALREADY_EXISTS", $"Collection '{request.Name}' already exists.");
                 var collection = new Collection { Name = request.Name, Created = Now, Updated = Now };
                 foreach (var field in request.Fields)
                     AddField(collection, field.Name, field.Type, new FieldDefinition
@@ -217,7 +217,7 @@ public partial class StandIn
                 if (!_collections.TryGetValue(c, out var collection))
                     return NoCollection(c);
                 if (collection.Fields.Any(f => f.Name == request.Name))
-                    return Error(409, "FIELD_EXISTS", $"Field '{request.Name}' already exists in '{c}'.", request.Name);
+                    return Error(409, "ALREADY_EXISTS", $"Field '{request.Name}' already exists in '{c}'.", request.Name);
                 AddField(collection, request.Name, request.Type, request.Options ?? new FieldDefinition());
                 return Answer(true);
             }
@@ -518,7 +518,7 @@ public partial class StandIn
                 if (operation.Op != "create" && !collection.Items.TryGetValue(operation.Id ?? string.Empty, out stored))
                     throw new Refused(NoItem(collection.Name, operation.Id));
                 if (stored != null && operation.IfMatch != null && operation.IfMatch != stored.Version)
-                    throw new Refused(Error(409, "VERSION_MISMATCH", $"Item '{stored.Id}' of '{collection.Name}' is at version {stored.Version}, not {operation.IfMatch}."));
+                    throw new Refused(Error(409, "CONFLICT", $"Item '{stored.Id}' of '{collection.Name}' is at version {stored.Version}, not {operation.IfMatch}."));
 
                 var item = operation.Op switch
                 {
@@ -557,7 +557,7 @@ public partial class StandIn
 
     private static IResult NoCollection(string c) => Error(404, "COLLECTION_NOT_FOUND", $"Collection '{c}' does not exist.");
 
-    private static IResult NoItem(string c, string? id) => Error(404, "NOT_FOUND", $"Item '{id}' does not exist in '{c}'.");
+    private static IResult NoItem(string c, string? id) => Error(404, "ITEM_NOT_FOUND", $"Item '{id}' does not exist in '{c}'.");
 
     /// <summary>An error answer, as the client reads it.</summary>
     internal static IResult Error(int status, string code, string message, string? field = null)

@@ -12,13 +12,6 @@ public class AssetTests
 {
     private static readonly byte[] Bytes = "0123456789"u8.ToArray();
 
-    /// <summary>A clock the test moves by hand.</summary>
-    private sealed class ManualTime : TimeProvider
-    {
-        public DateTimeOffset Now { get; set; } = new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
-        public override DateTimeOffset GetUtcNow() => Now;
-    }
-
     /// <summary>Counts the requests whose path holds a given text.</summary>
     private sealed class Counter : DelegatingHandler
     {

@@ -42,6 +42,12 @@ public class ItemTests
         Assert.True(await client.DeleteAsync(updated));
         Assert.Null(await client.GetByIdAsync<Book>(created.Id!));
         Assert.False(await client.DeleteAsync<Book>(created.Id!));
+
+        await client.CreateCollectionAsync<Note>();
+        var note = await client.CreateAsync(new Note { Text = "nullable system fields" });
+        var noteRead = (await client.GetByIdAsync<Note>(note.Id!))!;
+        Assert.NotNull(note.Version);
+        Assert.Equal((note.Index, note.Version), (noteRead.Index, noteRead.Version));
     }
 
     [Fact]
@@ -95,7 +101,9 @@ public class ItemTests
 
         var missing = await Assert.ThrowsAsync<FenritorApiException>(() => client.CreateAsync(NewBook("Nowhere")));
         Assert.Equal((404, "COLLECTION_NOT_FOUND", "Collection 'Books' does not exist."), (missing.StatusCode, missing.ErrorCode, missing.Message));
-        Assert.Contains("\"title\":\"Nowhere\"", (string)missing.Context!["requestContent"]);
+        Assert.False(missing.Context!.ContainsKey("requestContent"));
+        var told = await Assert.ThrowsAsync<FenritorApiException>(() => server.Client(o => o.IncludeRequestContentInErrors = true).CreateAsync(NewBook("Nowhere")));
+        Assert.Contains("\"title\":\"Nowhere\"", (string)told.Context!["requestContent"]);
 
         await client.CreateCollectionAsync<Book>();
         var invalid = await Assert.ThrowsAsync<FenritorApiException>(() => client.CreateAsync(new Book { Title = null! }));

@@ -53,3 +53,20 @@ public class Book
     [UniField("Group_")]
     public string? Group { get; set; }
 }
+
+/// <summary>System fields held in nullable numbers, as UniSystemFieldAttribute's example has them.</summary>
+[UniCollection("Notes")]
+public class Note
+{
+    [UniSystemField("id")]
+    public string? Id { get; set; }
+
+    [UniSystemField("index")]
+    public long? Index { get; set; }
+
+    [UniSystemField("version")]
+    public long? Version { get; set; }
+
+    [UniField("text")]
+    public string Text { get; set; } = string.Empty;
+}

@@ -71,6 +71,7 @@ public class QueryTests
         Assert.Equal("Delta", (await books.Where(b => b.Pages > 100).OrderByDescending(b => b.Pages).FirstOrDefaultAsync())!.Title);
         Assert.Null(await books.Where(b => b.Pages > 1000).FirstOrDefaultAsync());
         Assert.Equal(2L, await books.Where(b => b.Kind == Kind.Novel).CountAsync());
+        Assert.Equal(["4", "3"], (await books.Where(b => b.Index >= 3).OrderByDescending(b => b.Index).ToListAsync()).Select(b => b.Id));
         Assert.True(await books.Where(b => b.Title == "Delta").AnyAsync());
         Assert.False(await books.Where(b => b.Title == "delta").AnyAsync());
     }

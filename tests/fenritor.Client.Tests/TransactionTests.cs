@@ -61,7 +61,7 @@ public class TransactionTests
             .Delete(stale, ifUnchanged: true)
             .CommitAsync());
 
-        Assert.Equal(409, error.StatusCode);
+        Assert.Equal((409, ErrorCodes.CONFLICT), (error.StatusCode, error.ErrorCode));
         Assert.Null(await client.GetByIdAsync<Book>("new"));
         Assert.Equal("First", (await client.GetByIdAsync<Book>(first.Id!))!.Title);
         Assert.Equal("Moved on", (await client.GetByIdAsync<Book>(stale.Id!))!.Title);
@@ -105,7 +105,8 @@ public class TransactionTests
     [Fact]
     public async Task Volatile_StoresByGroupAndReadsAGroupUpToItsLimit()
     {
-        await using var server = await TestServer.StartAsync();
+        var time = new ManualTime();
+        await using var server = await TestServer.StartAsync(new FenritorServer.StandInOptions { Time = time });
         var client = await ClientWithBooksAsync(server);
 
         await client.PutVolatileAsync(new Book { Title = "a1", Group = "a" }, TimeSpan.FromMinutes(1));
@@ -116,6 +117,11 @@ public class TransactionTests
         Assert.Equal(["a1", "a2", "a3"], (await client.GetVolatileGroupAsync<Book>("a")).Select(b => b.Title));
         Assert.Equal(["a1", "a2"], (await client.GetVolatileGroupAsync<Book>("a", limit: 2)).Select(b => b.Title));
         Assert.Empty(await client.GetVolatileGroupAsync<Book>("c"));
+
+        await client.PutVolatileAsync(new Book { Title = "brief", Group = "a" }, TimeSpan.FromMilliseconds(500));
+        time.Now += TimeSpan.FromSeconds(2);
+        await client.PutVolatileAsync(new Book { Title = "b2", Group = "b" });
+        Assert.Equal(["a1", "a2", "a3"], (await client.GetVolatileGroupAsync<Book>("a")).Select(b => b.Title));
         Assert.Equal(0L, await client.Query<Book>().CountAsync());
     }
 }

@@ -48,6 +48,18 @@ public class Nameless
     public string? Loose { get; set; }
 }
 
+public class Stay : IValidatableObject
+{
+    public int From { get; set; }
+    public int To { get; set; }
+
+    public IEnumerable<ValidationResult> Validate(ValidationContext validationContext)
+    {
+        if (To < From)
+            yield return new ValidationResult("To is before From.", [nameof(To)]);
+    }
+}
+
 public class ValidationTests
 {
     [Fact]
@@ -69,6 +81,8 @@ public class ValidationTests
             result.Errors.Select(e => $"{e.PropertyName}:{e.ErrorCode}"));
         Assert.True((await new SchemaValidator().ValidateAsync(new Order { Code = "A1", Note = "ok", Priority = 2 })).IsValid);
         Assert.Equal("data", Assert.Single((await new SchemaValidator().ValidateAsync((object)null!)).Errors).PropertyName);
+        var own = Assert.Single((await new SchemaValidator().ValidateAsync(new Stay { From = 3, To = 1 })).Errors);
+        Assert.Equal(("To", "To is before From."), (own.PropertyName, own.ErrorMessage));
     }
 
     [Fact]

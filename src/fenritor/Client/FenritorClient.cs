@@ -879,7 +879,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
     {
         ArgumentNullException.ThrowIfNull(entity);
 
-        var ttlQuery = ttl is { } expiry ? $"?ttl={(long)expiry.TotalSeconds}" : string.Empty;
+        var ttlQuery = ttl is { } expiry ? $"?ttl={(long)Math.Ceiling(expiry.TotalSeconds)}" : string.Empty;
         var response = await _httpClient.PutAsJsonAsync(
             $"/api/{_options.ApiVersion}/collections/{GetCollectionName<TModel>()}/volatile{ttlQuery}",
             entity,
@@ -991,7 +991,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
             }
         };
 
-        if (requestContent != null)
+        if (requestContent != null && _options.IncludeRequestContentInErrors)
         {
             exception.Context["requestContent"] = requestContent;
         }
@@ -1083,7 +1083,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
                             else if (value != null)
                             {
                                 // Try to convert the value
-                                var convertedValue = Convert.ChangeType(value, property.PropertyType);
+                                var convertedValue = Convert.ChangeType(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
                                 property.SetValue(model, convertedValue);
                             }
                         }
@@ -1540,7 +1540,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
     /// <inheritdoc/>
     public async Task<TransferOrder> GetDownloadUrlAsync(Guid uid, AssetTransform? transform = null, bool original = false, bool inline = false, CancellationToken cancellationToken = default)
         => await RequestDownloadAsync(uid, transform, original, inline, cancellationToken)
-            ?? throw new FenritorApiException(404, "NOT_FOUND", $"Asset '{uid}' was not found.");
+            ?? throw new FenritorApiException(404, ErrorCodes.ITEM_NOT_FOUND, $"Asset '{uid}' was not found.");
 
     /// <inheritdoc/>
     public async Task<Stream?> DownloadAsync(Guid uid, AssetTransform? transform = null, bool original = false, CancellationToken cancellationToken = default)

@@ -11,7 +11,7 @@ public class VersionMismatchException : FenritorApiException
     /// <summary>
     /// Creates the exception with the service's message.
     /// </summary>
-    public VersionMismatchException(string message) : base(409, "VERSION_MISMATCH", message)
+    public VersionMismatchException(string message) : base(409, ErrorCodes.CONFLICT, message)
     {
     }
 }

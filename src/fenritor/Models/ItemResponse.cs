@@ -84,7 +84,7 @@ public class ApiResponse<T>
 /// </summary>
 public class ApiError
 {
-    /// <summary>Error code, e.g. NOT_FOUND.</summary>
+    /// <summary>Error code, e.g. ITEM_NOT_FOUND.</summary>
     public string? Code { get; set; }
 
     /// <summary>Human-readable message.</summary>

@@ -352,10 +352,8 @@ public class SchemaValidator
         }
 
         // Call IValidatableObject.Validate if implemented
-        if (!result.IsValid && data is IValidatableObject validatableObject)
+        if (data is IValidatableObject validatableObject)
         {
-            // The annotation pass runs only when errors were already found, so an object that
-            // passes the checks above never reaches its own Validate.
             var context = new ValidationContext(data);
             var validationResults = new List<System.ComponentModel.DataAnnotations.ValidationResult>();
             // The annotation checks may repeat Required or Range errors already reported above,
