@@ -67,6 +67,10 @@ public partial class StandIn
         public Dictionary<string, Item> Items = new();
         public List<Item> Volatile = [];
         public DateTime Created, Updated;
+        /// <summary>The model's hints: ephemeral data, the field that groups volatile records, their default ttl.</summary>
+        public bool IsVolatile;
+        public string? GroupField;
+        public int TtlSeconds;
     }
 
     private sealed record Item(string Id, long Index, DateTime Created, DateTime Updated, string Version, JsonObject Fields, DateTime? Expires = null);
@@ -91,6 +95,9 @@ public partial class StandIn
     {
         public string Name { get; set; } = string.Empty;
         public List<FieldRequest> Fields { get; set; } = [];
+        public bool Volatile { get; set; }
+        public string? GroupField { get; set; }
+        public int TtlSeconds { get; set; }
     }
 
     private sealed class FieldRequest
@@ -117,7 +124,11 @@ public partial class StandIn
             {
                 if (_collections.ContainsKey(request.Name))
                     return Error(409, "ALREADY_EXISTS", $"Collection '{request.Name}' already exists.");
-                var collection = new Collection { Name = request.Name, Created = Now, Updated = Now };
+                var collection = new Collection
+                {
+                    Name = request.Name, Created = Now, Updated = Now,
+                    IsVolatile = request.Volatile, GroupField = request.GroupField, TtlSeconds = request.TtlSeconds
+                };
                 foreach (var field in request.Fields)
                     AddField(collection, field.Name, field.Type, new FieldDefinition
                     {
@@ -339,11 +350,13 @@ public partial class StandIn
         api.MapPut("/collections/{c}/volatile", (Func<string, HttpContext, Task<IResult>>)(async (c, context) =>
         {
             var body = await Read<JsonObject>(context);
-            var ttl = Number(context, "ttl", 0);
+            var ttl = Number(context, "ttl", -1);
             lock (_lock)
             {
                 if (!_collections.TryGetValue(c, out var collection))
                     return NoCollection(c);
+                // A put without a ttl keeps the collection's retention window.
+                ttl = ttl < 0 ? collection.TtlSeconds : ttl;
                 // The purge sweep runs on every write: records past their expiry are dropped.
                 collection.Volatile.RemoveAll(item => item.Expires <= Now);
                 var item = NewItem(Guid.NewGuid().ToString(), WithoutSystemFields(body)) with { Expires = ttl > 0 ? Now.AddSeconds(ttl) : null };
@@ -359,7 +372,7 @@ public partial class StandIn
                 if (!_collections.TryGetValue(c, out var collection))
                     return NoCollection(c);
                 var group = context.Request.Query["group"].ToString();
-                return Query(collection.Volatile.Where(item => item.Fields["Group_"] is { } node && Filter.Text(node) == group), context);
+                return Query(collection.Volatile.Where(item => item.Fields[collection.GroupField ?? "Group_"] is { } node && Filter.Text(node) == group), context);
             }
         });
 

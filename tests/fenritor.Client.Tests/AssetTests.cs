@@ -12,16 +12,30 @@ public class AssetTests
 {
     private static readonly byte[] Bytes = "0123456789"u8.ToArray();
 
-    /// <summary>Counts the requests whose path holds a given text.</summary>
+    /// <summary>Counts the requests whose path holds a given text; the request numbered Fail (from 1) gets a 503 instead.</summary>
     private sealed class Counter : DelegatingHandler
     {
         public List<Uri> Seen { get; } = [];
+        public int Fail { get; set; }
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            Seen.Add(request.RequestUri!);
+            lock (Seen)
+            {
+                Seen.Add(request.RequestUri!);
+                if (Seen.Count == Fail)
+                    return Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
+            }
             return base.SendAsync(request, cancellationToken);
         }
         public int Count(string text) => Seen.Count(uri => uri.AbsolutePath.Contains(text));
+    }
+
+    private static IAssetClient TransferClient(TestServer server, Counter transfers, Action<FenritorClientOptions> configure)
+    {
+        var services = new ServiceCollection();
+        fenritor.Client.Extensions.ServiceCollectionExtensions.AddFenritorClient(services, o => { o.Url = server.Url; o.AllowInsecureHttp = true; configure(o); });
+        services.AddHttpClient(FenritorClientFactory.TransferClientName(FenritorClientOptions.DefaultClientName)).AddHttpMessageHandler(() => transfers);
+        return services.BuildServiceProvider().GetRequiredService<IFenritorClientFactory>().CreateClient();
     }
 
     private static async Task<Guid> StoredAsync(IAssetClient client, string name, byte[] content, FileType type = FileType.Document)
@@ -99,15 +113,11 @@ public class AssetTests
     }
 
     [Fact]
-    public async Task StreamedUpload_SendsPartsToSignedUrlsAndResumeSkipsConfirmedParts()
+    public async Task StreamedUpload_SendsPartsToSignedUrlsRetriesAFailedPartAndResumeSkipsConfirmedParts()
     {
         await using var server = await TestServer.StartAsync(new StandInOptions { PartSize = 4 });
         var transfers = new Counter();
-        var services = new ServiceCollection();
-        fenritor.Client.Extensions.ServiceCollectionExtensions.AddFenritorClient(services, o => { o.Url = server.Url; o.AllowInsecureHttp = true; });
-        services.AddHttpClient(FenritorClientFactory.TransferClientName(FenritorClientOptions.DefaultClientName)).AddHttpMessageHandler(() => transfers);
-        using var provider = services.BuildServiceProvider();
-        IAssetClient client = provider.GetRequiredService<IFenritorClientFactory>().CreateClient();
+        var client = TransferClient(server, transfers, o => o.RetryDelayMs = 1);
 
         var uid = (await client.CreateAssetAsync("upload")).Uid;
         var stored = await client.UploadAsync(uid, new MemoryStream(Bytes), new AssetUploadOptions { MimeType = "image/png", FileName = "a.png" });
@@ -115,16 +125,19 @@ public class AssetTests
         Assert.Equal(Bytes, await client.GetAssetContentAsync(uid));
         Assert.Equal(3, transfers.Count("/storage/parts/"));
 
-        // An interrupted upload: a session whose first part landed before the connection dropped.
-        using var http = new HttpClient { BaseAddress = new Uri(server.Url) };
-        var session = (await (await http.PostAsJsonAsync($"/api/v1/assets/{uid}/uploads", new { })).Content.ReadFromJsonAsync<Dictionary<string, object>>())!["Session"].ToString();
-        var part = (await (await http.PostAsync($"/api/v1/assets/{uid}/uploads/{session}/parts/1", null)).Content.ReadFromJsonAsync<Dictionary<string, string>>())!["Url"];
-        await http.PutAsync(part, new ByteArrayContent("ABCD"u8.ToArray()));
+        transfers.Fail = 5;
+        await client.UploadAsync(uid, new MemoryStream("abcdefghij"u8.ToArray()));
+        Assert.Equal("abcdefghij"u8.ToArray(), await client.GetAssetContentAsync(uid));
+        Assert.Equal(7, transfers.Count("/storage/parts/"));
 
-        var resumed = await client.ResumeUploadAsync(uid, session!, new MemoryStream("xxxxEFGHIJ"u8.ToArray()));
+        // Without retries the second part's failure ends the upload; its session resumes it.
+        var once = new Counter { Fail = 2 };
+        var noRetries = TransferClient(server, once, o => { o.MaxRetries = 0; o.TransferParallelism = 1; });
+        var failure = await Assert.ThrowsAsync<HttpRequestException>(() => noRetries.UploadAsync(uid, new MemoryStream("ABCDxxxxxx"u8.ToArray())));
+        var resumed = await noRetries.ResumeUploadAsync(uid, (string)failure.Data["session"]!, new MemoryStream("xxxxEFGHIJ"u8.ToArray()));
         Assert.Equal(10L, resumed.Size);
         Assert.Equal("ABCDEFGHIJ"u8.ToArray(), await client.GetAssetContentAsync(uid));
-        Assert.Equal(5, transfers.Count("/storage/parts/"));
+        Assert.Equal(4, once.Count("/storage/parts/"));
     }
 
     [Fact]

@@ -70,3 +70,14 @@ public class Note
     [UniField("text")]
     public string Text { get; set; } = string.Empty;
 }
+
+/// <summary>A volatile kind grouped by its own field, with a retention window.</summary>
+[UniCollection("Readings", Volatile = true, GroupField = "room", TtlSeconds = 60)]
+public class Reading
+{
+    [UniField("room")]
+    public string Room { get; set; } = string.Empty;
+
+    [UniField("celsius")]
+    public double Celsius { get; set; }
+}

@@ -123,5 +123,14 @@ public class TransactionTests
         await client.PutVolatileAsync(new Book { Title = "b2", Group = "b" });
         Assert.Equal(["a1", "a2", "a3"], (await client.GetVolatileGroupAsync<Book>("a")).Select(b => b.Title));
         Assert.Equal(0L, await client.Query<Book>().CountAsync());
+
+        await client.CreateCollectionAsync<Reading>();
+        await client.PutVolatileAsync(new Reading { Room = "hall", Celsius = 19.5 });
+        await client.PutVolatileAsync(new Reading { Room = "attic", Celsius = 12 });
+        await client.PutVolatileAsync(new Reading { Room = "hall", Celsius = 20 }, TimeSpan.FromMinutes(5));
+        Assert.Equal([19.5, 20], (await client.GetVolatileGroupAsync<Reading>("hall")).Select(r => r.Celsius));
+        time.Now += TimeSpan.FromSeconds(61);
+        await client.PutVolatileAsync(new Reading { Room = "hall", Celsius = 21 });
+        Assert.Equal([20, 21], (await client.GetVolatileGroupAsync<Reading>("hall")).Select(r => r.Celsius));
     }
 }

@@ -176,6 +176,18 @@ internal class CreateCollectionRequest
     /// with no fields is sent rather than null.
     /// </summary>
     public List<CollectionFieldDefinition> Fields { get; set; } = new();
+    /// <summary>
+    /// Hint from <see cref="UniCollectionAttribute.Volatile"/>: data of this collection is ephemeral.
+    /// </summary>
+    public bool Volatile { get; set; }
+    /// <summary>
+    /// Hint from <see cref="UniCollectionAttribute.GroupField"/>: the field that groups volatile records.
+    /// </summary>
+    public string? GroupField { get; set; }
+    /// <summary>
+    /// Hint from <see cref="UniCollectionAttribute.TtlSeconds"/>: retention window of volatile records, 0 for none.
+    /// </summary>
+    public int TtlSeconds { get; set; }
 }
 
 /// <summary>

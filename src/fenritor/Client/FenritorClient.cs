@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using System.Net;
 using System.Net.Http.Json;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -489,7 +490,10 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
         var request = new CreateCollectionRequest
         {
             Name = collectionName,
-            Fields = fields
+            Fields = fields,
+            Volatile = collectionAttribute?.Volatile ?? false,
+            GroupField = collectionAttribute?.GroupField,
+            TtlSeconds = collectionAttribute?.TtlSeconds ?? 0
         };
 
         var response = await _httpClient.PostAsJsonAsync(
@@ -1458,7 +1462,16 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
         response.EnsureSuccessStatusCode();
 
         var session = (await response.Content.ReadFromJsonAsync<UploadSession>(_jsonSerializerOptions, cancellationToken))!;
-        return await SendUploadPartsAsync(uid, session, content, cancellationToken);
+        try
+        {
+            return await SendUploadPartsAsync(uid, session, content, cancellationToken);
+        }
+        catch (Exception exception)
+        {
+            // The failure carries the session, so the caller can hand it to ResumeUploadAsync.
+            exception.Data["session"] = session.Session;
+            throw;
+        }
     }
 
     /// <inheritdoc/>
@@ -1485,28 +1498,73 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
     private async Task<AssetMetadata> SendUploadPartsAsync(Guid uid, UploadSession session, Stream content, CancellationToken cancellationToken)
     {
         var uploadPath = $"/api/{_options.ApiVersion}/assets/{uid}/uploads/{session.Session}";
-        var buffer = new byte[session.PartSize];
 
-        // Parts are numbered from 1; each goes to its own signed URL on the transfer client.
-        for (int part = session.ConfirmedParts + 1; ; part++)
+        // Parts are read from the stream in order and numbered from 1; up to TransferParallelism of
+        // them are in flight at once, each to its own signed URL on the transfer client.
+        var parallel = new ParallelOptions { MaxDegreeOfParallelism = _options.TransferParallelism, CancellationToken = cancellationToken };
+        await Parallel.ForEachAsync(ReadPartsAsync(content, session, cancellationToken), parallel, async (part, token) =>
         {
-            int length = await ReadPartAsync(content, buffer, cancellationToken);
-            if (length == 0)
-                break;
-
-            var partResponse = await _httpClient.PostAsync($"{uploadPath}/parts/{part}", null, cancellationToken);
+            var partResponse = await _httpClient.PostAsync($"{uploadPath}/parts/{part.Number}", null, token);
             partResponse.EnsureSuccessStatusCode();
-            var target = (await partResponse.Content.ReadFromJsonAsync<UploadPart>(_jsonSerializerOptions, cancellationToken))!;
+            var target = (await partResponse.Content.ReadFromJsonAsync<UploadPart>(_jsonSerializerOptions, token))!;
 
-            using var transferTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            using var transferTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
             transferTimeout.CancelAfter(TimeSpan.FromSeconds(_options.TransferTimeoutSeconds));
-            var putResponse = await _transferHttpClient.PutAsync(target.Url, new ByteArrayContent(buffer, 0, length), transferTimeout.Token);
+            var putResponse = await SendTransferAsync(
+                attempt => _transferHttpClient.PutAsync(target.Url, new ByteArrayContent(part.Bytes, 0, part.Length), attempt),
+                transferTimeout.Token);
             putResponse.EnsureSuccessStatusCode();
-        }
+        });
 
         var completeResponse = await _httpClient.PostAsync($"{uploadPath}/complete", null, cancellationToken);
         completeResponse.EnsureSuccessStatusCode();
         return (await completeResponse.Content.ReadFromJsonAsync<AssetMetadata>(_jsonSerializerOptions, cancellationToken))!;
+    }
+
+    /// <summary>
+    /// Reads the parts after the confirmed ones from the stream in order, each into its own buffer.
+    /// </summary>
+    private static async IAsyncEnumerable<(int Number, byte[] Bytes, int Length)> ReadPartsAsync(
+        Stream content, UploadSession session, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        for (int part = session.ConfirmedParts + 1; ; part++)
+        {
+            var buffer = new byte[session.PartSize];
+            int length = await ReadPartAsync(content, buffer, cancellationToken);
+            if (length == 0)
+                yield break;
+            yield return (part, buffer, length);
+        }
+    }
+
+    /// <summary>
+    /// Sends a request to a signed transfer URL. A failure (an HttpRequestException or a 5xx answer) is
+    /// retried up to MaxRetries times, after a delay that follows RetryStrategy from RetryDelayMs, capped at
+    /// MaxRetryDelayMs; the last 5xx answer is returned. Cancellation is never retried.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendTransferAsync(Func<CancellationToken, Task<HttpResponseMessage>> send, CancellationToken cancellationToken)
+    {
+        for (int retry = 1; ; retry++)
+        {
+            try
+            {
+                var response = await send(cancellationToken);
+                if ((int)response.StatusCode < 500 || retry > _options.MaxRetries)
+                    return response;
+                response.Dispose();
+            }
+            catch (HttpRequestException) when (retry <= _options.MaxRetries)
+            {
+            }
+
+            double delay = _options.RetryStrategy switch
+            {
+                RetryDelayStrategy.Linear => (double)_options.RetryDelayMs * retry,
+                RetryDelayStrategy.Exponential => _options.RetryDelayMs * Math.Pow(2, retry),
+                _ => _options.RetryDelayMs
+            };
+            await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(delay, _options.MaxRetryDelayMs)), cancellationToken);
+        }
     }
 
     /// <summary>
@@ -1556,7 +1614,9 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
             _downloadUrls.Put(key, order, _options.DownloadUrlCacheSeconds);
         }
 
-        var response = await _transferHttpClient.GetAsync(order.Url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        var response = await SendTransferAsync(
+            attempt => _transferHttpClient.GetAsync(order.Url, HttpCompletionOption.ResponseHeadersRead, attempt),
+            cancellationToken);
         if (response.StatusCode == HttpStatusCode.NotFound)
             return null;
 

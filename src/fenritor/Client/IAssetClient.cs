@@ -183,7 +183,8 @@ public interface IAssetClient : IDisposable
     /// </para>
     /// <para>
     /// A dropped connection resumes via the <see cref="ResumeUploadAsync"/> facility; the
-    /// session tracks server-confirmed parts, so an already-landed part is never re-sent.
+    /// session tracks server-confirmed parts, so an already-landed part is never re-sent. The
+    /// exception that ends an interrupted upload carries that session in <c>Data["session"]</c>.
     /// </para>
     /// </remarks>
     Task<AssetMetadata> UploadAsync(
