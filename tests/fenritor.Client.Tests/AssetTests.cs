@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using fenritor.Client;
 using fenritor.Models;
 using FenritorServer;
