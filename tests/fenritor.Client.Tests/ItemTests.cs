@@ -1,9 +1,18 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using fenritor.Client;
+using fenritor.Client.Attributes;
 using fenritor.Client.Exceptions;
 using Xunit;
 
 namespace fenritor.Tests;
+
+[UniCollection("Shelves")]
+public class Shelf
+{
+    [UniField("tags")]
+    public List<string> Tags { get; set; } = [];
+}
 
 public class ItemTests
 {
@@ -66,7 +75,7 @@ public class ItemTests
     }
 
     [Fact]
-    public async Task Converters_WriteFieldNamesReferencesEnumsAndDatesAsTheServiceStoresThem()
+    public async Task Converters_MapFieldNamesReferencesEnumsDatesAndListsAsTheServiceStoresThem()
     {
         await using var server = await TestServer.StartAsync();
         var client = server.Client();
@@ -81,6 +90,11 @@ public class ItemTests
         Assert.Equal("2024-05-06T07:08:09.0000000Z", (string?)stored["published"]);
         Assert.False(stored.ContainsKey("fenritor_id"));
         Assert.False(stored.ContainsKey("Title"));
+
+        await client.CreateCollectionAsync<Shelf>();
+        var posted = await http.PostAsJsonAsync($"{server.Url}/api/v1/collections/Shelves", new { tags = """["a, b","c"]""" });
+        var shelfId = (string)JsonNode.Parse(await posted.Content.ReadAsStringAsync())!["Metadata"]!["id"]!;
+        Assert.Equal(["a, b", "c"], (await client.GetByIdAsync<Shelf>(shelfId))!.Tags);
     }
 
     [Fact]

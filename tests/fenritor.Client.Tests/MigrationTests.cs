@@ -63,6 +63,50 @@ public sealed class AccountV1ToV2 : SchemaMigrationBase<Account, Account>
         => Task.FromResult(dataItems);
 }
 
+/// <summary>A kind whose steps are registered by hand; each step notes itself on the data.</summary>
+public class Draft
+{
+    public List<string> Steps { get; set; } = [];
+}
+
+public sealed class DraftStep(int from, int to) : SchemaMigrationBase<Draft, Draft>
+{
+    public DraftStep() : this(0, 0) { }
+    public override int FromVersion => from;
+    public override int ToVersion => to;
+    public override string Description => $"{from}→{to}";
+    public override Task<Draft> MigrateAsync(Draft data, CancellationToken cancellationToken = default)
+    {
+        data.Steps.Add(Description);
+        return Task.FromResult(data);
+    }
+    public override Task<Draft[]> MigrateBulkAsync(Draft[] dataItems, CancellationToken cancellationToken = default)
+        => Task.FromResult(dataItems);
+}
+
+/// <summary>Version 2 renamed Mail to Email; the step reads the version 1 shape.</summary>
+[SchemaVersion(2)]
+public class Contact
+{
+    public string? Email { get; set; }
+}
+
+public class ContactV1
+{
+    public string? Mail { get; set; }
+}
+
+public sealed class ContactV1ToV2 : SchemaMigrationBase<ContactV1, Contact>
+{
+    public override int FromVersion => 1;
+    public override int ToVersion => 2;
+    public override string Description => "Renames Mail to Email.";
+    public override Task<Contact> MigrateAsync(ContactV1 data, CancellationToken cancellationToken = default)
+        => Task.FromResult(new Contact { Email = data.Mail });
+    public override Task<Contact[]> MigrateBulkAsync(ContactV1[] dataItems, CancellationToken cancellationToken = default)
+        => Task.FromResult(dataItems.Select(item => new Contact { Email = item.Mail }).ToArray());
+}
+
 public class MigrationTests
 {
     [Fact]
@@ -102,6 +146,35 @@ public class MigrationTests
     }
 
     [Fact]
+    public async Task Service_RunsEachStepOnDataAtItsStartVersionOrFails()
+    {
+        var service = new SchemaMigrationService();
+        foreach (var (from, to) in new[] { (1, 2), (1, 3), (2, 4) })
+            service.RegisterMigration(typeof(Draft), new DraftStep(from, to));
+
+        var migrated = (Draft)await service.MigrateDataAsync(new Draft(), typeof(Draft), 1, 4);
+        Assert.Equal(["1→2", "2→4"], migrated.Steps);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.MigrateDataAsync(new Contact(), typeof(Contact), 1, 2));
+    }
+
+    [Fact]
+    public async Task Service_FindsPathsWhileAnotherThreadRegistersSteps()
+    {
+        var service = new SchemaMigrationService();
+        service.RegisterMigration(typeof(Draft), new DraftStep(1, 2));
+
+        var registering = Task.Run(() =>
+        {
+            for (var i = 0; i < 2000; i++)
+                service.RegisterMigration(typeof(Draft), new DraftStep(2, 3));
+        });
+        while (!registering.IsCompleted)
+            Assert.Single(service.GetMigrationPath(typeof(Draft), 1, 2)!);
+        await registering;
+    }
+
+    [Fact]
     public void Converter_ReadsVersionedJsonAsTheMigratedCurrentObject()
     {
         var options = new JsonSerializerOptions { Converters = { new VersionAwareJsonConverterFactory(new SchemaMigrationService()) } };
@@ -111,6 +184,7 @@ public class MigrationTests
 
         var current = JsonSerializer.Deserialize<Person>("""{"_schemaVersion":3,"First":"Alan","Last":"Turing"}""", options)!;
         Assert.Equal(("Alan", null), (current.First, current.FullName));
+        Assert.Equal("ann@example.com", JsonSerializer.Deserialize<Contact>("""{"_schemaVersion":1,"Mail":"ann@example.com"}""", options)!.Email);
 
         Assert.Equal("""{"First":"Alan","Last":"Turing","FullName":null,"Initials":null}""", JsonSerializer.Serialize(current, options));
     }

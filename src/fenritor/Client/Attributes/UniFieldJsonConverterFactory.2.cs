@@ -54,10 +54,13 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
                 }
                 if (!hasUniFieldProps && !hasUniReferenceProps)
                 {
-                    // Re-parses the raw text with the same options; CanConvert already required
-                    // one of the four attributes, so this path serves types whose only tagged
-                    // members carry UniConverter.
-                    return JsonSerializer.Deserialize<T>(root.GetRawText(), options);
+                    // Re-parses the raw text without this factory, so T is not handed back here;
+                    // CanConvert already required one of the four attributes, so this path serves
+                    // types whose only tagged members carry UniConverter.
+                    var plainOptions = new JsonSerializerOptions(options);
+                    foreach (var factory in plainOptions.Converters.OfType<UniFieldJsonConverterFactory>().ToList())
+                        plainOptions.Converters.Remove(factory);
+                    return JsonSerializer.Deserialize<T>(root.GetRawText(), plainOptions);
                 }
 
                 // Requires a public parameterless constructor; a type without one throws here
@@ -218,15 +221,10 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
                     }
                     else if (jsonValue.ValueKind == JsonValueKind.Object)
                     {
-                        try
-                        {
-                            return JsonSerializer.Deserialize<Dictionary<string, string>>(jsonValue.GetRawText(), options);
-                        }
-                        catch
-                        {
-                            // If deserialization fails, return empty dictionary
-                            return new Dictionary<string, string>();
-                        }
+                        // The plain read above already failed on a value that is not a string, so
+                        // such values are kept as their JSON text, e.g. {"n":5} gives n to "5".
+                        return jsonValue.EnumerateObject().ToDictionary(
+                            p => p.Name, p => p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText());
                     }
                 }
 
@@ -270,14 +268,16 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
                     {
                         var stringValue = jsonValue.GetString();
                         var itemType = targetType.GetGenericArguments()[0];
+                        // An IList<> or ICollection<> property is filled with a List<> of its item type.
+                        var listType = targetType.IsInterface ? typeof(List<>).MakeGenericType(itemType) : targetType;
 
                         // Handle empty strings or JSON array strings
                         if (!string.IsNullOrEmpty(stringValue) && stringValue.Trim().StartsWith("[") && stringValue.Trim().EndsWith("]"))
                         {
-                            // Try to parse it as JSON - this should have been handled by normal deserialization though
+                            // Parse the string's content as JSON
                             try
                             {
-                                return JsonSerializer.Deserialize(jsonValue.GetRawText(), targetType, options);
+                                return JsonSerializer.Deserialize(stringValue, targetType, options);
                             }
                             catch (JsonException)
                             {
@@ -299,14 +299,12 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
 
                                 if (items.Count == 0)
                                 {
-                                    // Activator cannot create interfaces, so for IList<> or
-                                    // ICollection<> this throws and the outer catch returns null.
-                                    return Activator.CreateInstance(targetType); // Empty collection
+                                    return Activator.CreateInstance(listType); // Empty collection
                                 }
 
                                 if (itemType == typeof(string))
                                 {
-                                    var list = Activator.CreateInstance(targetType) as System.Collections.IList;
+                                    var list = Activator.CreateInstance(listType) as System.Collections.IList;
                                     if (list != null)
                                     {
                                         foreach (var item in items)
@@ -318,7 +316,7 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
                                 }
                                 else
                                 {
-                                    var list = Activator.CreateInstance(targetType) as System.Collections.IList;
+                                    var list = Activator.CreateInstance(listType) as System.Collections.IList;
                                     if (list != null)
                                     {
                                         foreach (var item in items)

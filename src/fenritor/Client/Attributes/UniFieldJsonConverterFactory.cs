@@ -320,8 +320,10 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
                 }
                 else if (jsonValue.ValueKind == JsonValueKind.Object)
                 {
-                    try { return JsonSerializer.Deserialize<Dictionary<string, string>>(jsonValue.GetRawText(), options); } 
-                    catch { return new Dictionary<string, string>(); }
+                    // The plain read above already failed on a value that is not a string, so
+                    // such values are kept as their JSON text, e.g. {"n":5} gives n to "5".
+                    return jsonValue.EnumerateObject().ToDictionary(
+                        p => p.Name, p => p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText());
                 }
             }
 
@@ -360,6 +362,8 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
                 {
                     var strVal = jsonValue.GetString();
                     var innerType = targetType.GetGenericArguments()[0];
+                    // An IList<> or ICollection<> property is filled with a List<> of its item type.
+                    var listType = targetType.IsInterface ? typeof(List<>).MakeGenericType(innerType) : targetType;
 
                     if (!string.IsNullOrEmpty(strVal) && 
                         strVal.Trim().StartsWith("[") && 
@@ -367,7 +371,7 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
                     {
                         try
                         {
-                            return JsonSerializer.Deserialize(jsonValue.GetRawText(), targetType, options);
+                            return JsonSerializer.Deserialize(strVal, targetType, options);
                         }
                         catch (JsonException) { }
                     }
@@ -386,11 +390,11 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
 
                             // Text made only of commas and spaces, such as " , ", yields an empty
                             // list instead of null.
-                            if (parts.Count == 0) return Activator.CreateInstance(targetType);
+                            if (parts.Count == 0) return Activator.CreateInstance(listType);
 
                             if (innerType == typeof(string))
                             {
-                                if (Activator.CreateInstance(targetType) is System.Collections.IList strList)
+                                if (Activator.CreateInstance(listType) is System.Collections.IList strList)
                                 {
                                     foreach (var item in parts) strList.Add(item);
                                     return strList;
@@ -398,7 +402,7 @@ public class UniFieldJsonConverterFactory : JsonConverterFactory
                             }
                             else
                             {
-                                if (Activator.CreateInstance(targetType) is System.Collections.IList genericList)
+                                if (Activator.CreateInstance(listType) is System.Collections.IList genericList)
                                 {
                                     foreach (var item in parts)
                                     {

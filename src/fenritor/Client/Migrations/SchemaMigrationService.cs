@@ -18,8 +18,8 @@ public class SchemaMigrationService
     /// </summary>
     private readonly ConcurrentDictionary<Type, SchemaVersionInfo> _schemaVersions = new();
     /// <summary>
-    /// Each list is mutated in place by RegisterMigration under the write lock, while
-    /// GetMigrationsForType and GetMigrationPath read it without taking the lock.
+    /// RegisterMigration replaces a type's list under the write lock instead of changing it, so
+    /// GetMigrationsForType and GetMigrationPath read a list that no one changes under them.
     /// </summary>
     private readonly ConcurrentDictionary<Type, List<ISchemaMigration>> _migrations = new();
     private readonly ConcurrentDictionary<string, int> _collectionCurrentVersions = new();
@@ -141,24 +141,24 @@ public class SchemaMigrationService
         var path = new List<ISchemaMigration>();
         var currentVersion = fromVersion;
 
-        // Greedy walk: from each version take the biggest jump that starts exactly there, else the
-        // nearest-ending step that spans it. With steps 1→2, 1→3 and 2→4, going from 1 to 4 picks
-        // 1→3 and then has to find something covering 3.
+        // Greedy walk: from each version take the biggest jump that starts exactly there, does not
+        // pass the target and still leads to it. With steps 1→2, 1→3 and 2→4, going from 1 to 4
+        // picks 1→2 and then 2→4.
         while (currentVersion < toVersion)
         {
             // Find the next migration step
             var nextMigration = allMigrations
-                .Where(m => m.FromVersion == currentVersion)
+                .Where(m => m.FromVersion == currentVersion && m.ToVersion > currentVersion && m.ToVersion <= toVersion)
                 .OrderByDescending(m => m.ToVersion) // Prefer larger version jumps
-                .FirstOrDefault();
+                .FirstOrDefault(m => GetMigrationPath(modelType, m.ToVersion, toVersion) != null);
 
-            // The fallback accepts a step that starts below the current version, so it may be
-            // applied to data already past its FromVersion.
+            // The fallback also takes only a step that starts at the current version, so no step
+            // is applied to data already past its FromVersion.
             if (nextMigration == null)
             {
                 // Try to find migration that can handle this version
                 nextMigration = allMigrations
-                    .Where(m => m.FromVersion <= currentVersion && m.ToVersion > currentVersion)
+                    .Where(m => m.FromVersion == currentVersion && m.ToVersion > currentVersion && m.ToVersion <= toVersion)
                     .OrderBy(m => m.ToVersion) // Get the earliest migration that brings us forward
                     .FirstOrDefault();
 
@@ -174,8 +174,6 @@ public class SchemaMigrationService
             }
 
             path.Add(nextMigration);
-            // A step can overshoot the target (for example 3→5 when the target is 4), and the loop
-            // still ends because currentVersion is now at or past toVersion.
             currentVersion = nextMigration.ToVersion;
         }
 
@@ -214,8 +212,8 @@ public class SchemaMigrationService
 
             try
             {
-                // A step that refuses the data is logged and skipped, but later steps still run on
-                // the unconverted object.
+                // A step that refuses the data stops the chain like a step that fails, so no later
+                // step runs on the unconverted object.
                 if (migration.CanMigrate(currentData))
                 {
                     currentData = await migration.MigrateAsync(currentData, cancellationToken);
@@ -228,6 +226,8 @@ public class SchemaMigrationService
                     _logger?.LogWarning(
                         "Migration from {From} to {To} cannot be applied to data of type {DataType}",
                         migration.FromVersion, migration.ToVersion, currentData?.GetType().Name ?? "null");
+                    throw new InvalidOperationException(
+                        $"Migration from version {migration.FromVersion} to {migration.ToVersion} cannot be applied to data of type {currentData?.GetType().Name}");
                 }
             }
             catch (Exception ex)
@@ -304,9 +304,9 @@ public class SchemaMigrationService
             // Equals.
             if (!migrations.Contains(migration))
             {
-                migrations.Add(migration);
-                // Sort by version to ensure proper order
-                migrations.Sort((a, b) => a.FromVersion.CompareTo(b.FromVersion));
+                // A new list sorted by version takes the old one's place, so a reader enumerating
+                // the old list is not disturbed
+                _migrations[modelType] = migrations.Append(migration).OrderBy(m => m.FromVersion).ToList();
             }
         }
         finally

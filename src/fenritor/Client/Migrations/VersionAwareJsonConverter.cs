@@ -23,6 +23,8 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
 
     public override T? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
+        // A copy of the reader at the value's start, for the retry below
+        var retryReader = reader;
         try
         {
             // Buffers the entire value so its raw text can be parsed more than once.
@@ -51,10 +53,8 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
                 var tempOptions = WithoutVersioning(options);
 
                 // Deserialize with original structure (without version-aware converter)
-                var originalData = JsonSerializer.Deserialize(rawData, typeToConvert, tempOptions);
+                var originalData = JsonSerializer.Deserialize(rawData, SourceType(typeToConvert, documentVersion, currentVersion), tempOptions);
 
-                // Deserializes with the old shape into the current type, so fields that were
-                // renamed or removed are lost before any migration runs.
                 if (originalData != null)
                 {
                     try
@@ -97,9 +97,9 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
             // Attempt migration on parse failure if we have version info
             try
             {
-                // The reader was already consumed by the first ParseValue, so this second parse
-                // has nothing left to read.
-                using var document = JsonDocument.ParseValue(ref reader);
+                // Parses from the copy, since the first ParseValue already moved the reader past
+                // the value.
+                using var document = JsonDocument.ParseValue(ref retryReader);
                 var root = document.RootElement;
                 
                 if (root.TryGetProperty(VersionFieldName, out var versionProperty) && 
@@ -113,7 +113,7 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
                         // Temporarily remove this converter
                         var tempOptions = WithoutVersioning(options);
                         
-                        var originalData = JsonSerializer.Deserialize(root.GetRawText(), typeToConvert, tempOptions);
+                        var originalData = JsonSerializer.Deserialize(root.GetRawText(), SourceType(typeToConvert, documentVersion, currentVersion), tempOptions);
                         if (originalData != null)
                         {
                             var migratedData = Task.Run(() => 
@@ -143,6 +143,16 @@ public class VersionAwareJsonConverter<T> : JsonConverter<T> where T : class
         // Serialize the object normally, without this converter and its factory
         JsonSerializer.Serialize(writer, value, value.GetType(), WithoutVersioning(options));
     }
+
+    /// <summary>
+    /// The type that the first migration step from the document's version takes, so an older
+    /// document is read in its own shape and keeps fields renamed or removed since; the current
+    /// type where there is no such step.
+    /// </summary>
+    private Type SourceType(Type typeToConvert, int documentVersion, int currentVersion) =>
+        (documentVersion < currentVersion ? _migrationService.GetMigrationPath(typeToConvert, documentVersion, currentVersion)?.FirstOrDefault() : null)
+            ?.GetType().GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(ISchemaMigration<,>))
+            ?.GetGenericArguments()[0] ?? typeToConvert;
 
     /// <summary>
     /// The options without the version-aware converters, built once: reading or writing T with
