@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json.Nodes;
 using fenritor.Client;
 using fenritor.Client.Attributes;
@@ -123,6 +125,25 @@ public class ItemTests
         var invalid = await Assert.ThrowsAsync<FenritorApiException>(() => client.CreateAsync(new Book { Title = null! }));
         Assert.Equal((400, "VALIDATION_ERROR"), (invalid.StatusCode, invalid.ErrorCode));
         Assert.Equal(["title"], invalid.Path!);
+    }
+
+    [Fact]
+    public async Task WriteAnswers_AreReadAsABareModelAndWhenCreated()
+    {
+        static FenritorClient Answering(HttpStatusCode status, string body)
+            => new(new HttpClient(new Fixed(status, body)) { BaseAddress = new Uri("http://127.0.0.1:9/") }, new FenritorClientOptions(), "fixed");
+
+        var bare = await Answering(HttpStatusCode.OK, """{"title":"Stored","pages":7}""").CreateAsync(NewBook("Sent"));
+        Assert.Equal(("Stored", 7), (bare.Title, bare.Pages));
+        var created = await Answering(HttpStatusCode.Created, """[{"title":"Stored"}]""").BulkCreateAsync(new List<Book> { NewBook("Sent") });
+        Assert.Equal(["Stored"], created.Select(b => b.Title));
+    }
+
+    /// <summary>Answers every request with one status and JSON body.</summary>
+    private sealed class Fixed(HttpStatusCode status, string body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
     }
 
     [Fact]

@@ -1,8 +1,16 @@
 using fenritor.Client;
+using fenritor.Client.Attributes;
 using fenritor.Models;
 using Xunit;
 
 namespace fenritor.Tests;
+
+[UniCollection("Letters")]
+public class Letter
+{
+    [UniField("mark")]
+    public char Mark { get; set; }
+}
 
 public class QueryTests
 {
@@ -28,7 +36,8 @@ public class QueryTests
     public async Task Where_TranslatesComparisonsNullsBoolsListsTextAndLogic()
     {
         await using var server = await TestServer.StartAsync();
-        var books = (await SeedAsync(server)).Query<Book>();
+        var client = await SeedAsync(server);
+        var books = client.Query<Book>();
         var pages = 200;
         var after = new DateTime(2020, 1, 2, 0, 0, 0, DateTimeKind.Utc);
         var authors = new List<string?> { "b", "c" };
@@ -51,6 +60,10 @@ public class QueryTests
         Assert.Equal(["4"], await Ids(books.Where(b => b.Title.EndsWith("lta"))));
         Assert.Equal(["1", "4"], await Ids(books.Where(b => (b.Pages < 150 || b.Pages > 350) && b.AuthorId == "a")));
         Assert.Equal(["1"], await Ids(books.Where(b => b.InPrint).Where(b => b.AuthorId == "a")));
+
+        await client.CreateCollectionAsync<Letter>();
+        await client.BulkCreateAsync(new List<Letter> { new() { Mark = 'A' }, new() { Mark = 'B' } });
+        Assert.Equal(['B'], (await client.Query<Letter>().Where(l => l.Mark == 'B').ToListAsync()).Select(l => l.Mark));
     }
 
     [Fact]
@@ -74,6 +87,7 @@ public class QueryTests
         Assert.Equal(["4", "3"], (await books.Where(b => b.Index >= 3).OrderByDescending(b => b.Index).ToListAsync()).Select(b => b.Id));
         Assert.True(await books.Where(b => b.Title == "Delta").AnyAsync());
         Assert.False(await books.Where(b => b.Title == "delta").AnyAsync());
+        await Assert.ThrowsAsync<HttpRequestException>(() => server.Client().Query<Note>().AnyAsync());
     }
 
     [Fact]
@@ -103,7 +117,7 @@ public class QueryTests
     }
 
     [Fact]
-    public async Task Translation_RefusesTooManyGroupsAndMixedNullLists()
+    public async Task Translation_RefusesTooManyGroupsMixedNullListsFlagsAndNestedPaths()
     {
         await using var server = await TestServer.StartAsync();
         var books = (await SeedAsync(server)).Query<Book>();
@@ -122,6 +136,11 @@ public class QueryTests
         var error = await Assert.ThrowsAsync<NotSupportedException>(() => wide.ToListAsync());
         Assert.Contains("128 OR-groups", error.Message);
         await Assert.ThrowsAsync<NotSupportedException>(() => books.Where(b => b.Title.ToUpper() == "X").ToListAsync());
+
+        var flag = true;
+        await Assert.ThrowsAsync<NotSupportedException>(() => books.Where(b => flag).ToListAsync());
+        await Assert.ThrowsAsync<NotSupportedException>(() => books.Where(b => b.Title.Length == 5).ToListAsync());
+        Assert.Throws<ArgumentException>(() => books.OrderBy(b => b.Title.Length));
     }
 
     [Fact]

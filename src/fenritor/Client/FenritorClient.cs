@@ -163,8 +163,11 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
             {
                 return MapSystemFieldsToModel(apiResponse.Data, apiResponse.Metadata);
             }
-            // If deserialization succeeded but Data is null, fall back to original entity
-            return entity;
+            // A body with neither Data nor Metadata is the bare model; an envelope without Data
+            // falls back to the original entity
+            return apiResponse?.Metadata is null
+                ? JsonSerializer.Deserialize<TModel>(responseBodyBytes, _jsonSerializerOptions) ?? entity
+                : entity;
         }
         catch (JsonException)
         {
@@ -213,7 +216,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
         // Try to parse the response
         // First, check if there's actually content to parse
         if (response.Content.Headers.ContentLength == 0 || 
-            (response.Content.Headers.ContentLength == null || response.StatusCode == HttpStatusCode.NoContent || response.StatusCode == HttpStatusCode.Created))
+            (response.Content.Headers.ContentLength == null || response.StatusCode == HttpStatusCode.NoContent))
         {
             // No content returned, return the original entity
             return entity;
@@ -230,8 +233,11 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
             {
                 return MapSystemFieldsToModel(apiResponse.Data, apiResponse.Metadata);
             }
-            // If deserialization succeeded but Data is null, fall back to original entity
-            return entity;
+            // A body with neither Data nor Metadata is the bare model; an envelope without Data
+            // falls back to the original entity
+            return apiResponse?.Metadata is null
+                ? JsonSerializer.Deserialize<TModel>(responseBodyBytes, _jsonSerializerOptions) ?? entity
+                : entity;
         }
         catch (JsonException)
         {
@@ -326,7 +332,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
 
         // Check if there's content to parse
         if (response.Content.Headers.ContentLength == 0 || 
-            (response.Content.Headers.ContentLength == null || response.StatusCode == HttpStatusCode.NoContent || response.StatusCode == HttpStatusCode.Created))
+            (response.Content.Headers.ContentLength == null || response.StatusCode == HttpStatusCode.NoContent))
         {
             // No content returned, return the original entities
             return entities;
@@ -391,7 +397,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
 
         // Check if there's content to parse
         if (response.Content.Headers.ContentLength == 0 || 
-            (response.Content.Headers.ContentLength == null || response.StatusCode == HttpStatusCode.NoContent || response.StatusCode == HttpStatusCode.Created))
+            (response.Content.Headers.ContentLength == null || response.StatusCode == HttpStatusCode.NoContent))
         {
             // No content returned, return the original entities
             return entities;
@@ -827,7 +833,7 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
     /// <inheritdoc/>
     public async Task<CollectionResponse<TModel>> QueryPageAsync<TModel>(string collection, string query, CancellationToken cancellationToken) where TModel : class
     {
-        var response = await _httpClient.GetAsync($"/api/{_options.ApiVersion}/collections/{collection}{query}", cancellationToken);
+        using var response = await _httpClient.GetAsync($"/api/{_options.ApiVersion}/collections/{collection}{query}", cancellationToken);
         response.EnsureSuccessStatusCode();
 
         // Each item comes in its envelope, so system fields held in its metadata are copied back
@@ -843,13 +849,12 @@ public class FenritorClient : IFenritorClient, IDisposable, IAssetClient, IFenri
     /// <inheritdoc/>
     public async Task<long> QueryCountAsync(string collection, string query, CancellationToken cancellationToken)
     {
-        var response = await _httpClient.GetAsync($"/api/{_options.ApiVersion}/collections/{collection}/count{query}", cancellationToken);
+        using var response = await _httpClient.GetAsync($"/api/{_options.ApiVersion}/collections/{collection}/count{query}", cancellationToken);
 
-        // A failed status yields 0 instead of an exception, so AnyAsync reports false in that
-        // case as well.
-        return response.IsSuccessStatusCode
-            ? await response.Content.ReadFromJsonAsync<long>(_jsonSerializerOptions, cancellationToken)
-            : 0;
+        // A failed status throws, as for a page, so neither CountAsync nor AnyAsync reports it as
+        // no items.
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<long>(_jsonSerializerOptions, cancellationToken);
     }
 
     /// <inheritdoc/>

@@ -555,9 +555,9 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
         }
 
         // A null right value is encoded as an empty string, so "x.Field == null" becomes
-        // "field:eq:" with nothing after the last colon. Values are formatted with ToString()
-        // under the current culture.
-        condition = $"{EscapeFilterValue(fieldName)}:{backendOp}:{EscapeFilterValue(rightValue?.ToString() ?? string.Empty)}";
+        // "field:eq:" with nothing after the last colon. Values are formatted under the
+        // invariant culture, so the text does not depend on the machine's locale.
+        condition = $"{EscapeFilterValue(fieldName)}:{backendOp}:{EscapeFilterValue(Convert.ToString(rightValue, System.Globalization.CultureInfo.InvariantCulture))}";
         return true;
     }
 
@@ -603,7 +603,7 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
         var queryString = BuildQueryString();
         var endpoint = $"/api/{_client.Options.ApiVersion}/collections/{collectionName}{queryString}";
 
-        var response = await _client.HttpClient.GetAsync(endpoint, cancellationToken);
+        using var response = await _client.HttpClient.GetAsync(endpoint, cancellationToken);
 
         if (response.IsSuccessStatusCode)
         {
@@ -666,7 +666,7 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
         var queryString = BuildQueryString();
         var endpoint = $"/api/{_client.Options.ApiVersion}/collections/{collectionName}{queryString}";
 
-        var response = await _client.HttpClient.GetAsync(endpoint, cancellationToken);
+        using var response = await _client.HttpClient.GetAsync(endpoint, cancellationToken);
 
         if (response.IsSuccessStatusCode)
         {
@@ -765,8 +765,8 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
         }
         else
         {
-            // A failed status yields 0 instead of an exception, so AnyAsync reports false in that
-            // case as well.
+            // A failed status throws, as for a list, so AnyAsync does not report it as no items.
+            response.EnsureSuccessStatusCode();
             return 0;
         }
     }

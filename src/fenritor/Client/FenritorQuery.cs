@@ -185,7 +185,9 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
             body = unaryExpression.Operand;
         }
 
-        if (body is MemberExpression memberExpression)
+        // Only a member of the item itself names a field; a nested path such as x => x.A.B has
+        // no field name and is refused below.
+        if (body is MemberExpression { Expression: ParameterExpression } memberExpression)
         {
             return GetFieldName(memberExpression);
         }
@@ -338,13 +340,13 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
         }
 
         // A bare boolean property is sent as an equality with "True". Its negation, below, is sent
-        // with "False".
-        if (body is MemberExpression boolMember && body.Type == typeof(bool))
+        // with "False". A captured flag is not a property of the item and is not translated.
+        if (body is MemberExpression boolMember && body.Type == typeof(bool) && Field(boolMember) is not null)
         {
             return EscapeFilterValue(GetFieldName(boolMember)) + ":eq:" + EscapeFilterValue(bool.TrueString);
         }
 
-        if (body is UnaryExpression { NodeType: ExpressionType.Not, Operand: MemberExpression notMember })
+        if (body is UnaryExpression { NodeType: ExpressionType.Not, Operand: MemberExpression notMember } && Field(notMember) is not null)
         {
             return EscapeFilterValue(GetFieldName(notMember)) + ":eq:" + EscapeFilterValue(bool.FalseString);
         }
@@ -383,11 +385,15 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
             return false;
         }
 
-        // An enum compared with == reaches here as its number (Convert(x.Kind) == 1); it is turned
-        // back into the enum so that it is sent as the enum is stored.
+        // An enum or char compared with == reaches here as its number (Convert(x.Kind) == 1); it is
+        // turned back into the enum or char so that it is sent as it is stored.
         if (value is not null and not Enum && (Nullable.GetUnderlyingType(field.Type) ?? field.Type) is { IsEnum: true } enumType)
         {
             value = Enum.ToObject(enumType, value);
+        }
+        else if (value is int code && (Nullable.GetUnderlyingType(field.Type) ?? field.Type) == typeof(char))
+        {
+            value = (char)code;
         }
 
         var escapedName = EscapeFilterValue(GetFieldName(field));
@@ -536,13 +542,14 @@ public class FenritorQuery<TModel> : IOrderedQueryable<TModel> where TModel : cl
         };
 
     /// <summary>
-    /// Only a member chain ending at a lambda parameter counts as reading the item. Captured
-    /// variables end at a constant, so they are evaluated as values instead.
+    /// Only a member read straight off the lambda parameter counts as reading the item; a nested
+    /// path such as x.A.B has no field name. Captured variables end at a constant, so they are
+    /// evaluated as values instead.
     /// </summary>
     private static bool ReadsTheItem(Expression expression) => expression switch
     {
         ParameterExpression => true,
-        MemberExpression { Expression: { } inner } => ReadsTheItem(inner),
+        MemberExpression { Expression: ParameterExpression } => true,
         _ => false
     };
 

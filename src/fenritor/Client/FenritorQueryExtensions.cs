@@ -209,9 +209,9 @@ public static class FenritorQueryExtensions
     /// </summary>
     private static string GetPropertyName<TModel, TKey>(Expression<Func<TModel, TKey>> expression)
     {
-        // Only a direct member access is accepted; nested paths such as x => x.A.B yield only the
-        // last member, B.
-        if (expression.Body is MemberExpression member)
+        // Only a direct member access is accepted; a nested path such as x => x.A.B has no field
+        // name and is refused below.
+        if (expression.Body is MemberExpression { Expression: ParameterExpression } member)
         {
             // The UniField name is what the service knows the field as; without the attribute the
             // C# member name is sent unchanged.
@@ -221,7 +221,7 @@ public static class FenritorQueryExtensions
 
         // A value-type key boxed to object, as in x => (object)x.Age, arrives wrapped in a Convert
         // node, so the member is read from its operand.
-        if (expression.Body is UnaryExpression unaryExpression && unaryExpression.Operand is MemberExpression operand)
+        if (expression.Body is UnaryExpression unaryExpression && unaryExpression.Operand is MemberExpression { Expression: ParameterExpression } operand)
         {
             var serializedNameAttribute = operand.Member.GetCustomAttributes(typeof(UniFieldAttribute), false).FirstOrDefault() as UniFieldAttribute;
             return serializedNameAttribute?.Name ?? operand.Member.Name;

@@ -141,7 +141,7 @@ public static class ErrorCodes
         { INTERNAL_SERVER_ERROR, new ErrorInfo { StatusCode = 500, Message = "An internal server error occurred.", IsRetryable = false, Category = ErrorCategory.Server } },
         { SERVICE_UNAVAILABLE, new ErrorInfo { StatusCode = 503, Message = "Service is temporarily unavailable.", IsRetryable = true, Category = ErrorCategory.Server } },
         { OPERATION_TIMED_OUT, new ErrorInfo { StatusCode = 504, Message = "The operation timed out.", IsRetryable = true, Category = ErrorCategory.Server } },
-        { SERVICE_DEGRADATION, new ErrorInfo { StatusCode = 503, Message = "Service is operating in a degraded state.", IsRetryable = false, Category = ErrorCategory.Server } },
+        { SERVICE_DEGRADATION, new ErrorInfo { StatusCode = 503, Message = "Service is operating in a degraded state.", IsRetryable = true, Category = ErrorCategory.Server } },
 
         // Serialization errors
         { SERIALIZATION_ERROR, new ErrorInfo { StatusCode = 400, Message = "Failed to serialize the data.", IsRetryable = false, Category = ErrorCategory.Serialization } },

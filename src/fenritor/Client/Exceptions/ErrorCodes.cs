@@ -319,7 +319,7 @@ namespace fenritor.Client.Exceptions
             {
                 StatusCode = 503,
                 Message = "Service is operating in a degraded state.",
-                IsRetryable = false,
+                IsRetryable = true,
                 Category = ErrorCategory.Server
             },
 

@@ -196,7 +196,7 @@ public static class FenritorQueryExtensions
     {
         // Uses the UniField name when the attribute is present, so the server gets the mapped
         // field name rather than the CLR name.
-        if (expression.Body is MemberExpression memberExpression)
+        if (expression.Body is MemberExpression { Expression: ParameterExpression } memberExpression)
         {
             var attr = memberExpression.Member.GetCustomAttributes(typeof(UniFieldAttribute), false)
                 .FirstOrDefault() as UniFieldAttribute;
@@ -205,14 +205,15 @@ public static class FenritorQueryExtensions
 
         // Value-type keys selected as object or boxed come wrapped in a Convert node, which is
         // unwrapped here.
-        if (expression.Body is UnaryExpression unaryExpression && unaryExpression.Operand is MemberExpression member)
+        if (expression.Body is UnaryExpression unaryExpression && unaryExpression.Operand is MemberExpression { Expression: ParameterExpression } member)
         {
             var attr = member.Member.GetCustomAttributes(typeof(UniFieldAttribute), false)
                 .FirstOrDefault() as UniFieldAttribute;
             return attr?.Name ?? member.Member.Name;
         }
 
-        // Only a plain member access is accepted; method calls or computed keys throw.
+        // Only a plain member of the item is accepted; nested paths, method calls or computed
+        // keys throw.
         throw new ArgumentException("Expression must be a member access.", nameof(expression));
     }
 }
