@@ -24,7 +24,7 @@ public class MetricsTests
 
         var durations = metrics.GetHistogramData("api.Books.create.duration")!;
         Assert.Equal((2L, 10.0, 50.0, 30.0), (durations.Count, durations.Min, durations.Max, durations.Mean));
-        Assert.Equal(30.0, durations.Percentiles![0.5]);
+        Assert.Equal(14.0, durations.Percentiles![0.5]);
         Assert.Null(metrics.GetHistogramData("api.Books.create.size"));
         Assert.Equal(200.0, metrics.GetHistogramData("serialization.Book.size")!.Max);
 
@@ -44,15 +44,15 @@ public class MetricsTests
     }
 
     [Fact]
-    public void Histogram_SkipsNonFiniteValuesAndInterpolatesPercentiles()
+    public void Histogram_SkipsNonFiniteValuesAndKeepsBucketsAndPercentilesToTheWidenedRange()
     {
-        var histogram = new Histogram(bucketCount: 4);
-        foreach (var value in new[] { 10.0, double.NaN, 20, 30, double.PositiveInfinity, 50 })
+        var histogram = new Histogram(bucketCount: 2);
+        foreach (var value in new[] { 0.0, double.NaN, 4, double.PositiveInfinity, 10 })
             histogram.Record(value);
 
-        Assert.Equal((4L, 10.0, 50.0, 27.5), (histogram.Count, histogram.Min, histogram.Max, histogram.Mean));
-        Assert.Equal(4, histogram.GetBuckets().Sum());
-        Assert.Equal(46.0, histogram.GetPercentiles([0.9])[0.9]);
+        Assert.Equal((3L, 0.0, 10.0, 14 / 3.0), (histogram.Count, histogram.Min, histogram.Max, histogram.Mean));
+        Assert.Equal([2L, 1L], histogram.GetBuckets());
+        Assert.Equal(3.75, histogram.GetPercentiles([0.5])[0.5]);
         Assert.Equal(0.0, new Histogram().GetPercentiles([0.5])[0.5]);
     }
 }

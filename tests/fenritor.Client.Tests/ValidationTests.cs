@@ -16,6 +16,11 @@ public class OrderLine
 {
     [Range(1, 100)]
     public int Quantity { get; set; }
+
+    [Range(typeof(decimal), "0", "999.99")]
+    public decimal Price { get; set; }
+
+    public Order? Order { get; set; }
 }
 
 [UniCollection("Orders")]
@@ -83,6 +88,10 @@ public class ValidationTests
         Assert.Equal("data", Assert.Single((await new SchemaValidator().ValidateAsync((object)null!)).Errors).PropertyName);
         var own = Assert.Single((await new SchemaValidator().ValidateAsync(new Stay { From = 3, To = 1 })).Errors);
         Assert.Equal(("To", "To is before From."), (own.PropertyName, own.ErrorMessage));
+
+        var looped = new Order { Code = "A2", Note = "ok", Priority = 2 };
+        looped.Lines = [new OrderLine { Quantity = 1, Price = 1000, Order = looped }];
+        Assert.Equal(["Lines[0].Price:RANGE_INVALID"], (await new SchemaValidator().ValidateAsync(looped)).Errors.Select(e => $"{e.PropertyName}:{e.ErrorCode}"));
     }
 
     [Fact]

@@ -269,9 +269,9 @@ public class SerializationMetricsWrapper : IDisposable
     public void Dispose()
     {
         _stopwatch.Stop();
-        // ElapsedMilliseconds is whole milliseconds, so operations under 1 ms record 0. Size stays
-        // 0, with no size histogram, unless SetSize was called.
-        _metrics.RecordSerialization(_typeName, _sizeBytes, _stopwatch.ElapsedMilliseconds, _success);
+        // The duration keeps its fraction of a millisecond. Size stays 0, with no size histogram,
+        // unless SetSize was called.
+        _metrics.RecordSerialization(_typeName, _sizeBytes, _stopwatch.Elapsed.TotalMilliseconds, _success);
     }
 }
 
@@ -297,6 +297,6 @@ public class DeserializationMetricsWrapper : IDisposable
     {
         _stopwatch.Stop();
         // Disposing twice records the deserialization twice, since nothing guards against it.
-        _metrics.RecordDeserialization(_typeName, _sizeBytes, _stopwatch.ElapsedMilliseconds, _success);
+        _metrics.RecordDeserialization(_typeName, _sizeBytes, _stopwatch.Elapsed.TotalMilliseconds, _success);
     }
 }

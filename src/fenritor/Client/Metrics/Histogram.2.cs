@@ -71,15 +71,22 @@ public class Histogram
             {
                 // Re-bucket over the current range
                 var currentRange = _max - _min;
-                // Boundaries are recomputed over the whole range, but counts already placed stay
-                // in their old buckets. With 10 buckets and range 0 to 50 each bucket is 5 wide,
-                // so 12 lands in bucket 2.
+                // Boundaries are recomputed over the whole range, and each earlier count moves to
+                // the new bucket that holds the middle of its old range. With 10 buckets and range
+                // 0 to 50 each bucket is 5 wide, so 12 lands in bucket 2.
                 if (currentRange > 0)
                 {
                     var newBucketWidth = currentRange / BucketCount;
+                    var oldBoundaries = (double[])_bucketBoundaries.Clone();
+                    var oldCounts = (long[])_buckets.Clone();
                     for (int i = 0; i <= BucketCount; i++)
                     {
                         _bucketBoundaries[i] = _min + (i * newBucketWidth);
+                    }
+                    Array.Clear(_buckets);
+                    for (int i = 0; i < BucketCount; i++)
+                    {
+                        _buckets[GetBucketIndex((oldBoundaries[i] + oldBoundaries[i + 1]) / 2)] += oldCounts[i];
                     }
                 }
             }
@@ -97,6 +104,11 @@ public class Histogram
 
     private int GetBucketIndex(double value)
     {
+        // While every boundary is the one value seen so far, that value is in the first bucket.
+        if (value <= _bucketBoundaries[0])
+        {
+            return 0;
+        }
         for (int i = 1; i < _bucketBoundaries.Length; i++)
         {
             if (value < _bucketBoundaries[i])
@@ -117,26 +129,29 @@ public class Histogram
     /// <summary>
     /// Gets the minimum value recorded.
     /// </summary>
-    public double Min => _count > 0 ? _min : 0;
+    public double Min { get { lock (_buckets) return _count > 0 ? _min : 0; } }
 
     /// <summary>
     /// Gets the maximum value recorded.
     /// </summary>
-    public double Max => _count > 0 ? _max : 0;
+    public double Max { get { lock (_buckets) return _count > 0 ? _max : 0; } }
 
     /// <summary>
     /// Gets the mean (average) value.
     /// </summary>
-    public double Mean => _count > 0 ? _sum / _count : 0;
+    public double Mean { get { lock (_buckets) return _count > 0 ? _sum / _count : 0; } }
 
     /// <summary>
     /// Gets the bucket counts.
     /// </summary>
     public long[] GetBuckets()
     {
-        // Returns a copy so callers cannot change the live counts; it is taken without the lock.
+        // Returns a copy so callers cannot change the live counts; it is taken under the lock.
         var result = new long[_buckets.Length];
-        Array.Copy(_buckets, result, _buckets.Length);
+        lock (_buckets)
+        {
+            Array.Copy(_buckets, result, _buckets.Length);
+        }
         return result;
     }
 
@@ -156,13 +171,26 @@ public class Histogram
             return result;
         }
 
-        // Simplified percentile calculation using range
-        var range = _max - _min;
-        foreach (var p in percentiles)
+        lock (_buckets)
         {
-            // Interpolates linearly between min and max rather than from the bucket counts, so p
-            // is expected in the range 0 to 1. With min 10, max 50 and p 0.9 the result is 46.
-            result[p] = _min + (p * range);
+            foreach (var p in percentiles)
+            {
+                // Finds the bucket that holds p's rank in the counts and interpolates linearly
+                // within it, so p is expected in the range 0 to 1. With buckets [2, 1] over 0 to
+                // 10, p 0.5 gives 3.75.
+                var rank = p * _count;
+                long below = 0;
+                result[p] = _max;
+                for (int i = 0; i < _buckets.Length; i++)
+                {
+                    if (_buckets[i] > 0 && below + _buckets[i] >= rank)
+                    {
+                        result[p] = _bucketBoundaries[i] + (rank - below) / _buckets[i] * (_bucketBoundaries[i + 1] - _bucketBoundaries[i]);
+                        break;
+                    }
+                    below += _buckets[i];
+                }
+            }
         }
 
         return result;

@@ -53,17 +53,17 @@ public class Histogram
     /// <summary>
     /// Gets the minimum value recorded.
     /// </summary>
-    public double Min => _count > 0 ? _min : 0;
+    public double Min { get { lock (_buckets) return _count > 0 ? _min : 0; } }
 
     /// <summary>
     /// Gets the maximum value recorded.
     /// </summary>
-    public double Max => _count > 0 ? _max : 0;
+    public double Max { get { lock (_buckets) return _count > 0 ? _max : 0; } }
 
     /// <summary>
     /// Gets the mean (average) of all recorded values.
     /// </summary>
-    public double Mean => _count > 0 ? _sum / _count : 0;
+    public double Mean { get { lock (_buckets) return _count > 0 ? _sum / _count : 0; } }
 
     /// <summary>
     /// Records a value in the histogram.
@@ -76,8 +76,8 @@ public class Histogram
         if (double.IsNaN(value) || double.IsInfinity(value))
             return;
 
-        // Count, sum, min, max and buckets change together under one lock, but the reading
-        // properties and GetBuckets do not take it.
+        // Count, sum, min, max and buckets change together under one lock, which the reading
+        // properties, GetBuckets and GetPercentiles take too.
         lock (_buckets)
         {
             _count++;
@@ -101,11 +101,18 @@ public class Histogram
             {
                 // Recalculate bucket boundaries if range expanded
                 var bucketWidth = (_max - _min) / BucketCount;
-                // Edges are recomputed from the new min and max, but counts already in buckets are
-                // not moved, so earlier counts keep their old ranges.
+                var oldBoundaries = (double[])_bucketBoundaries.Clone();
+                var oldCounts = (long[])_buckets.Clone();
                 for (int i = 0; i <= BucketCount; i++)
                 {
                     _bucketBoundaries[i] = _min + (i * bucketWidth);
+                }
+                // Each earlier count moves to the new bucket that holds the middle of its old
+                // range, so the counts follow the ranges they stand for.
+                Array.Clear(_buckets);
+                for (int i = 0; i < BucketCount; i++)
+                {
+                    _buckets[GetBucketIndex((oldBoundaries[i] + oldBoundaries[i + 1]) / 2)] += oldCounts[i];
                 }
             }
 
@@ -124,7 +131,12 @@ public class Histogram
     private int GetBucketIndex(double value)
     {
         // Returns the first bucket whose upper edge is above the value; with min 0, max 10 and 10
-        // buckets, 3.5 goes to bucket 3.
+        // buckets, 3.5 goes to bucket 3. While every edge is the one value seen so far, that value
+        // is in the first bucket.
+        if (value <= _bucketBoundaries[0])
+        {
+            return 0;
+        }
         for (int i = 1; i < _bucketBoundaries.Length; i++)
         {
             if (value < _bucketBoundaries[i])
@@ -144,7 +156,10 @@ public class Histogram
     {
         // Returns a copy so callers cannot change the internal counts.
         var copy = new long[_buckets.Length];
-        Array.Copy(_buckets, copy, _buckets.Length);
+        lock (_buckets)
+        {
+            Array.Copy(_buckets, copy, _buckets.Length);
+        }
         return copy;
     }
 
@@ -164,11 +179,25 @@ public class Histogram
             return result;
         }
 
-        foreach (var percentile in percentiles)
+        lock (_buckets)
         {
-            // Interpolates linearly between min and max rather than using the buckets; with min
-            // 10, max 50 and percentile 0.9 this gives 46.
-            result[percentile] = _min + percentile * (_max - _min);
+            foreach (var percentile in percentiles)
+            {
+                // Finds the bucket that holds the percentile's rank in the counts and interpolates
+                // linearly within it; with buckets [2, 1] over 0 to 10, 0.5 gives 3.75.
+                var rank = percentile * _count;
+                long below = 0;
+                result[percentile] = _max;
+                for (int i = 0; i < _buckets.Length; i++)
+                {
+                    if (_buckets[i] > 0 && below + _buckets[i] >= rank)
+                    {
+                        result[percentile] = _bucketBoundaries[i] + (rank - below) / _buckets[i] * (_bucketBoundaries[i + 1] - _bucketBoundaries[i]);
+                        break;
+                    }
+                    below += _buckets[i];
+                }
+            }
         }
 
         return result;

@@ -115,8 +115,14 @@ public class SchemaValidator
         return result;
     }
 
-    private async Task ValidateObjectAsync(object data, Type dataType, SchemaValidationResult result, string propertyPath, CancellationToken cancellationToken)
+    private async Task ValidateObjectAsync(object data, Type dataType, SchemaValidationResult result, string propertyPath, CancellationToken cancellationToken, HashSet<object>? visited = null)
     {
+        // Each object is walked once per run, so a back-reference such as a child's parent ends
+        // the walk instead of recursing forever.
+        visited ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
+        if (!visited.Add(data))
+            return;
+
         var properties = dataType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
 
         foreach (var property in properties)
@@ -151,8 +157,9 @@ public class SchemaValidator
                 // Null check for required fields
                 if (_enableNullChecking && (requiredAttribute != null || uniFieldAttribute?.IsRequired == true))
                 {
-                    // An empty string counts as missing, as does null.
-                    if (propertyValue == null || 
+                    // An empty string counts as missing, as does null; a null nullable value type
+                    // is left to the check below.
+                    if (propertyValue == null && Nullable.GetUnderlyingType(property.PropertyType) == null || 
                         (propertyValue is string str && string.IsNullOrEmpty(str)))
                     {
                         result.AddError(propertyName, $"Required field cannot be null or empty", "REQUIRED_FIELD_MISSING");
@@ -161,7 +168,7 @@ public class SchemaValidator
 
                 // Null check for required nullable value-type fields
                 if (_enableNullChecking && propertyValue == null && property.PropertyType.IsValueType && 
-                    Nullable.GetUnderlyingType(property.PropertyType) != null && uniFieldAttribute?.IsRequired == true)
+                    Nullable.GetUnderlyingType(property.PropertyType) != null && (requiredAttribute != null || uniFieldAttribute?.IsRequired == true))
                 {
                     result.AddError(propertyName, $"Required value type field cannot be null", "REQUIRED_FIELD_MISSING");
                 }
@@ -236,8 +243,12 @@ public class SchemaValidator
                         }
                         else if (propertyValue is decimal decVal)
                         {
-                            if (min is decimal minDec && max is decimal maxDec)
+                            // Decimal bounds can only be written as text, [Range(typeof(decimal),
+                            // "0", "9.99")], and are read as the attribute reads them.
+                            if (rangeAttribute.OperandType == typeof(decimal))
                             {
+                                var culture = rangeAttribute.ParseLimitsInInvariantCulture ? System.Globalization.CultureInfo.InvariantCulture : System.Globalization.CultureInfo.CurrentCulture;
+                                var (minDec, maxDec) = (Convert.ToDecimal(min, culture), Convert.ToDecimal(max, culture));
                                 if (decVal < minDec || decVal > maxDec)
                                 {
                                     result.AddError(propertyName,
@@ -253,7 +264,7 @@ public class SchemaValidator
                 if (propertyValue != null && property.PropertyType.IsClass &&
                     property.PropertyType != typeof(string))
                 {
-                    await ValidateObjectAsync(propertyValue, property.PropertyType, result, propertyName, cancellationToken);
+                    await ValidateObjectAsync(propertyValue, property.PropertyType, result, propertyName, cancellationToken, visited);
                 }
 
                 // Validate collections
@@ -261,7 +272,7 @@ public class SchemaValidator
                 {
                     // The declared type decides whether a value is a collection; a property typed
                     // as object or an array is not iterated.
-                    await ValidateCollectionAsync(propertyValue, property.PropertyType, result, propertyName, cancellationToken);
+                    await ValidateCollectionAsync(propertyValue, property.PropertyType, result, propertyName, cancellationToken, visited);
                 }
             }
             catch (TargetInvocationException tie)
@@ -275,7 +286,7 @@ public class SchemaValidator
         }
 
         // Validate custom validation attributes
-        if (!result.IsValid && data is IValidatableObject)
+        if (data is IValidatableObject)
         {
             var validationResults = new List<ValidationResult>();
             var validationContext = new ValidationContext(data);
@@ -293,7 +304,7 @@ public class SchemaValidator
         }
     }
 
-    private async Task ValidateCollectionAsync(object collection, Type collectionType, SchemaValidationResult result, string propertyName, CancellationToken cancellationToken)
+    private async Task ValidateCollectionAsync(object collection, Type collectionType, SchemaValidationResult result, string propertyName, CancellationToken cancellationToken, HashSet<object> visited)
     {
         if (collectionType.IsGenericType)
         {
@@ -316,7 +327,7 @@ public class SchemaValidator
                         if (item != null && elementType.IsClass && elementType != typeof(string))
                         {
                             var itemPropertyName = $"{propertyName}[{i}]";
-                            await ValidateObjectAsync(item, elementType, result, itemPropertyName, cancellationToken);
+                            await ValidateObjectAsync(item, elementType, result, itemPropertyName, cancellationToken, visited);
                         }
                     }
                 }
@@ -336,7 +347,7 @@ public class SchemaValidator
                             // The key's ToString forms the path, e.g. key 7 under "Items" gives
                             // "Items[7]".
                             var valuePropertyName = $"{propertyName}[{key}]";
-                            await ValidateObjectAsync(value, valueType, result, valuePropertyName, cancellationToken);
+                            await ValidateObjectAsync(value, valueType, result, valuePropertyName, cancellationToken, visited);
                         }
                     }
                 }

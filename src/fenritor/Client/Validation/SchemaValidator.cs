@@ -136,8 +136,15 @@ public class SchemaValidator
         Type dataType,
         SchemaValidationResult result,
         string propertyPath,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        HashSet<object>? visited = null)
     {
+        // Each object is walked once per run, so a back-reference such as a child's parent ends
+        // the walk instead of recursing forever.
+        visited ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
+        if (!visited.Add(data))
+            return;
+
         // Only public instance properties are checked; fields and static members are ignored.
         var properties = dataType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
 
@@ -203,8 +210,9 @@ public class SchemaValidator
                 if (_enableNullChecking &&
                     (requiredAttr != null || uniFieldAttr?.IsRequired == true))
                 {
-                    // An empty string counts as missing, but a whitespace-only string passes.
-                    if (propertyValue == null ||
+                    // An empty string counts as missing, but a whitespace-only string passes. A
+                    // null nullable value type is left to the check below.
+                    if (propertyValue == null && Nullable.GetUnderlyingType(property.PropertyType) == null ||
                         (propertyValue is string s && string.IsNullOrEmpty(s)))
                     {
                         result.AddError(
@@ -219,10 +227,8 @@ public class SchemaValidator
                     propertyValue == null &&
                     property.PropertyType.IsValueType &&
                     Nullable.GetUnderlyingType(property.PropertyType) != null &&
-                    uniFieldAttr?.IsRequired == true)
+                    (requiredAttr != null || uniFieldAttr?.IsRequired == true))
                 {
-                    // A required nullable value type that is null also matches the check above, so
-                    // it gets two REQUIRED_FIELD_MISSING errors.
                     result.AddError(
                         propertyName,
                         "Required value type field cannot be null",
@@ -306,8 +312,12 @@ public class SchemaValidator
                                 "RANGE_INVALID");
                         }
                     }
-                    else if (propertyValue is decimal decimalValue && min is decimal minDecimal && max is decimal maxDecimal)
+                    else if (propertyValue is decimal decimalValue && rangeAttr.OperandType == typeof(decimal))
                     {
+                        // Decimal bounds can only be written as text, [Range(typeof(decimal), "0",
+                        // "9.99")], and are read as the attribute reads them.
+                        var culture = rangeAttr.ParseLimitsInInvariantCulture ? System.Globalization.CultureInfo.InvariantCulture : System.Globalization.CultureInfo.CurrentCulture;
+                        var (minDecimal, maxDecimal) = (Convert.ToDecimal(min, culture), Convert.ToDecimal(max, culture));
                         if (decimalValue < minDecimal || decimalValue > maxDecimal)
                         {
                             result.AddError(
@@ -325,9 +335,8 @@ public class SchemaValidator
                     property.PropertyType.IsClass)
                 {
                     // Walks nested class instances with the declared type, so members added by a
-                    // runtime subtype are not seen; cyclic object graphs are not guarded and keep
-                    // recursing.
-                    await ValidateObjectAsync(propertyValue, property.PropertyType, result, propertyName, cancellationToken);
+                    // runtime subtype are not seen.
+                    await ValidateObjectAsync(propertyValue, property.PropertyType, result, propertyName, cancellationToken, visited);
                 }
 
                 // Validate collections
@@ -335,7 +344,7 @@ public class SchemaValidator
                 {
                     // A List property is a class too, so it is also walked as an object above
                     // before its items are checked here.
-                    await ValidateCollectionAsync(propertyValue, property.PropertyType, result, propertyName, cancellationToken);
+                    await ValidateCollectionAsync(propertyValue, property.PropertyType, result, propertyName, cancellationToken, visited);
                 }
             }
             catch (TargetInvocationException ex)
@@ -383,7 +392,8 @@ public class SchemaValidator
         Type collectionType,
         SchemaValidationResult result,
         string propertyName,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        HashSet<object> visited)
     {
         // Assigned only in the branches that iterate; other collection types are skipped.
         Type elementType;
@@ -410,7 +420,7 @@ public class SchemaValidator
                         {
                             // Paths index items by position, for example "Items[2]".
                             var itemPath = $"{propertyName}[{i}]";
-                            await ValidateObjectAsync(item, elementType, result, itemPath, cancellationToken);
+                            await ValidateObjectAsync(item, elementType, result, itemPath, cancellationToken, visited);
                         }
                     }
                 }
@@ -430,7 +440,7 @@ public class SchemaValidator
                             // The key is put into the path with its string form, for example
                             // "Map[abc]".
                             var valuePath = $"{propertyName}[{key}]";
-                            await ValidateObjectAsync(value, elementType, result, valuePath, cancellationToken);
+                            await ValidateObjectAsync(value, elementType, result, valuePath, cancellationToken, visited);
                         }
                     }
                 }
