@@ -70,9 +70,9 @@ namespace fenritor.Client
         public JsonSerializerOptions JsonSerializerOptions
         {
             get { return _jsonSerializerOptions; }
-            // Clearing _built makes the next GetJsonSerializerOptions call rebuild from the new
-            // value.
-            set { _jsonSerializerOptions = value; _built = null; }
+            // Clearing _built under the build lock makes the next GetJsonSerializerOptions call
+            // rebuild from the new value, and keeps a build that read the old value from being stored.
+            set { using (_building.EnterScope()) { _jsonSerializerOptions = value; _built = null; } }
         }
 
         /// <summary>
@@ -84,9 +84,9 @@ namespace fenritor.Client
         public string? FieldEncryptionMasterKeyBase64
         {
             get { return _fieldEncryptionMasterKeyBase64; }
-            // Clearing _built here drops any instance built with the old key, so the next access
-            // uses the new key or throws if it clashes with JsonSerializerOptions.
-            set { _fieldEncryptionMasterKeyBase64 = value; _built = null; }
+            // Clearing _built under the build lock drops any instance built with the old key, so the
+            // next access uses the new key or throws if it clashes with JsonSerializerOptions.
+            set { using (_building.EnterScope()) { _fieldEncryptionMasterKeyBase64 = value; _built = null; } }
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace fenritor.Client
             using (_building.EnterScope())
             {
                 // Checked again under the lock so that two first callers build only once; a setter
-                // that runs meanwhile resets _built to null, and the next call rebuilds.
+                // waits for the build to finish, then resets _built to null, and the next call rebuilds.
                 return _built ??= Build();
             }
         }
