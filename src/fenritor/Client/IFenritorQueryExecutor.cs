@@ -5,18 +5,18 @@ using fenritor.Models;
 namespace fenritor.Client;
 
 /// <summary>
-/// Runs a stored native query against a named collection, returning a typed page or a count.
+/// Runs a query string against a named collection, returning a typed page or a count.
 /// </summary>
 public interface IFenritorQueryExecutor
 {
     /// <summary>
-    /// TModel must be a reference type.
+    /// Returns the page of items that the query selects.
     /// </summary>
     Task<CollectionResponse<TModel>> QueryPageAsync<TModel>(string collection, string query, CancellationToken cancellationToken)
         where TModel : class;
 
     /// <summary>
-    /// Count is a long.
+    /// Returns how many items the query matches.
     /// </summary>
     Task<long> QueryCountAsync(string collection, string query, CancellationToken cancellationToken);
 }
