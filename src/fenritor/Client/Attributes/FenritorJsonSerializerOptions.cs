@@ -23,7 +23,7 @@ public static class FenritorJsonSerializerOptions
     /// </summary>
     private static readonly Lazy<JsonSerializerOptions> DefaultOptions = new(() =>
     {
-        var created = Create((FieldEncryptionService?)null);
+        var created = Create(null);
         // Freezing stops any caller from changing the shared settings or converters. MakeReadOnly
         // throws when no TypeInfoResolver is set, so populateMissingResolver supplies the default
         // reflection resolver first.
