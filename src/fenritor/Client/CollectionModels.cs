@@ -242,14 +242,11 @@ internal class CreateFieldRequest
 }
 
 /// <summary>
-/// Represents a field in a collection.
+/// The field shape as exchanged with the service, mirroring CollectionFieldInfo without order,
+/// reference field or system flag.
 /// </summary>
 internal class ApiFieldInfo
 {
-    /// <summary>
-    /// The field shape as exchanged with the service, mirroring CollectionFieldInfo without order,
-    /// reference field or system flag.
-    /// </summary>
     public string Name { get; set; } = string.Empty;
     public string Type { get; set; } = string.Empty;
     public bool IsRequired { get; set; }
